@@ -255,6 +255,7 @@ namespace CraftFromContainerGroups
             _player = null;
             _typingName = false;
             _closeRequested = false;
+            Picker.Reset();
             // let go of the text box so the next keypress doesn't land in it
             GUIUtility.keyboardControl = 0;
         }
@@ -396,6 +397,7 @@ namespace CraftFromContainerGroups
             // 40 units of the window's top on screen, so the title bar can always be reached for
             // dragging.
             _rect.y = Mathf.Clamp(_rect.y, 0f, Mathf.Max(0f, vh - 40f));
+            Picker.DrawPanel(_rect, vw, vh);
             GUI.matrix = gm;
             GUI.color = w;
             GUI.backgroundColor = cw;
@@ -1130,11 +1132,13 @@ namespace CraftFromContainerGroups
                     GUIUtility.keyboardControl = 0;
                 }
                 GUILayout.FlexibleSpace();
+                if (Picker.Has(_target)) Picker.DrawQuick(_target, _targetComp);
             }
             GUILayout.EndHorizontal();
-            GUILayout.Label(Groups.Of(_target).Count == 0
+            Picker.RememberRow();
+            GUILayout.Label(Picker.Hint(_target) ?? (Groups.Of(_target).Count == 0
                     ? "Put it in a group to pull from chests."
-                    : "E with nothing to add takes one from its groups · Shift+E fills it",
+                    : "E with nothing to add takes one from its groups · Shift+E fills it"),
                 Theme.Hint);
         }
 

@@ -24,11 +24,12 @@ namespace CraftFromContainerGroups
         public const string OrderKey = "cfcg_order";         // reorder 0 off / 1 yes / -1 smart
         public const string DropFoodKey = "cfcg_dropfood";   // drop food copies (-1 ask, 1 on, 0 off)
         public const string PlanBuildKey = "cfcg_planbuild"; // find on-hand materials while building (-1 ask, 1 on, 0 off)
+        public const string PickKey = "cfcg_pick";           // what a machine pulls (0 anything, else the item's hash)
         public const string SetIntRpc = "cfcg_SetInt";
 
         private static readonly HashSet<string> IntKeys = new HashSet<string>
         {
-            Keep1Key, OrderKey, DropFoodKey, PlanBuildKey,
+            Keep1Key, OrderKey, DropFoodKey, PlanBuildKey, PickKey,
         };
 
         public static string Raw(ZNetView nview)
@@ -160,7 +161,7 @@ namespace CraftFromContainerGroups
 
         public static bool SetInt(ZNetView nview, string key, int value)
         {
-            // Only the four known int keys may be written, on this side and in the RPC handler.
+            // Only the known int keys may be written, on this side and in the RPC handler.
             if (nview == null || !nview.IsValid() || !IntKeys.Contains(key)) return false;
             ZDO zdo = nview.GetZDO();
             if (nview.IsOwner())
