@@ -13,7 +13,9 @@ namespace Host
         static void Craft(string[] a)
         {
             Player me = World.Me;
+            // Hands free and no other screen open, as the game needs to use a station.
             me.SetPlaceMode(null);
+            InventoryGui.instance.Hide();
             CraftingStation station = CraftingStation.m_allStations.Where(s => s != null)
                 .OrderBy(s => Vector3.Distance(s.transform.position, me.transform.position)).FirstOrDefault();
             if (station == null || !station.Interact(me, false, false)) throw new HostError("no station within reach");
@@ -79,6 +81,7 @@ namespace Host
         [Command("panel")]
         static void Panel(string[] a)
         {
+            Host.Frames(Host.FrameTime);
             bool crafting = InventoryGui.IsVisible() && !InventoryGui.instance.IsContainerOpen();
             if (!crafting && !World.Me.InPlaceMode()) throw new HostError("no crafting or build panel open");
             foreach (GameObject line in crafting ? InventoryGui.instance.m_recipeRequirementList : Hud.instance.m_requirementItems)

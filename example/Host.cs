@@ -35,6 +35,8 @@ namespace Host
         /// <summary>Run when the script ends, before the host exits (the world saves here).</summary>
         public static event Action Exiting;
 
+        static Assembly PluginAssembly;
+
         static readonly Dictionary<string, MethodInfo> Commands = new(StringComparer.OrdinalIgnoreCase);
 
         static int Main(string[] args)
@@ -58,8 +60,9 @@ namespace Host
 
         static string[] Words(string line)
         {
-            int hash = line.IndexOf('#');
-            if (hash >= 0) line = line.Substring(0, hash);
+            // `#` starts a comment, but not `#N` (a drawn item's number, for `click`).
+            var hash = System.Text.RegularExpressions.Regex.Match(line, @"#(?!\d)");
+            if (hash.Success) line = line.Substring(0, hash.Index);
             return line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
         }
 
@@ -82,7 +85,8 @@ namespace Host
         static void LoadPlugin()
         {
             string dir = Path.Combine(AppContext.BaseDirectory, "plugins");
-            BepInEx.Bootstrap.Chainloader.Start(Directory.GetFiles(dir, "*.dll").Select(Assembly.LoadFrom));
+            PluginAssembly = Assembly.LoadFrom(Path.Combine(dir, "CraftFromContainerGroups.dll"));
+            BepInEx.Bootstrap.Chainloader.Start(new[] { PluginAssembly });
         }
 
         public static void Say(string line) => System.Console.WriteLine(line);
@@ -140,20 +144,22 @@ namespace Host
         [Command("screen")]
         static void Screen(string[] a)
         {
-            foreach (Engine.DrawnItem d in Engine.Drawn)
-                Say($"  [{d.Kind}] {d.Text}");
+            // Numbered, so `click #N` reaches a control with no text.
+            for (int i = 0; i < Engine.Drawn.Count; i++)
+                Say($"  #{i} [{Engine.Drawn[i].Kind}] {Engine.Drawn[i].Text}");
         }
 
         [Command("objects")]
         static void Objects(string[] a)
         {
-            // What the plug-in made: objects no handle of the host's names, nor any parent of theirs.
-            var mine = new HashSet<GameObject>(Named.Values);
+            // What the plug-in made: objects that its code created, itself or through the game, with where they are and how they look.
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>())
             {
-                Transform t = go.transform;
-                while (t != null && !mine.Contains(t.gameObject)) t = t.parent;
-                if (t == null && go.transform.parent == null) Say("  " + go.name + " at " + go.transform.position);
+                if (go.MadeBy.FirstOrDefault(a => a != typeof(Player).Assembly) != PluginAssembly) continue;
+                string look = go.GetComponent<Renderer>()?.material is Material m ? " " + m.color : "";
+                if (go.GetComponent<LineRenderer>() is LineRenderer line)
+                    look = $" line {line.GetPosition(0)} -> {line.GetPosition(line.positionCount - 1)}" + look;
+                Say($"  {go.name}{(go.activeInHierarchy ? "" : " (hidden)")} at {go.transform.position}{look}");
             }
         }
     }

@@ -46,11 +46,12 @@ namespace Host
         static void Enchant(string[] a)
         {
             World.Me.Interact(Host.Get(a[0]), false, false);
+            var ui = (Component)ModType("EpicLoot_UnityLib.EnchantingTableUI").GetProperty("instance").GetValue(null);
+            Host.Named["EnchantingTableUI"] = ui.gameObject;
             Host.Frames(Host.FrameTime);
             if (a.Length < 4 || a[1] != "needs") return;
             var cost = new Dictionary<string, int>();
             for (int i = 2; i + 1 < a.Length; i += 2) cost[World.Item(a[i]).m_itemData.m_shared.m_name] = (int)Host.Num(a[i + 1]);
-            object ui = ModType("EpicLoot_UnityLib.EnchantingTableUI").GetProperty("instance").GetValue(null);
             bool done = (bool)ui.GetType().GetMethod("Enchant").Invoke(ui, new object[] { cost });
             Host.Say(done ? "  enchanted" : "  not enough to enchant");
             Host.Frames(Host.FrameTime);

@@ -12,17 +12,20 @@ namespace Host
         /// <summary>
         /// `remote PLAYER open|close CHEST`, `take|put CHEST ITEM N`, `take STATION` (E: done food),
         /// `use THING [ITEM]` (E on it, or the item on the switch that takes it),
-        /// `shares [as PLAYER] [TAG=NAME ...]` (the routed call that player's plug-in sends this game).
+        /// `groups THING TAGS` and `shares [as PLAYER] [TAG=NAME ...]` (what that player's plug-in writes on an
+        /// object its game owns, and the routed call it sends this game).
         /// </summary>
         [Command("remote")]
         static void Remote(string[] a)
         {
-            if (a.Length < 2) throw new HostError("expected: remote PLAYER open|close|take|put|use|shares ...");
+            if (a.Length < 2) throw new HostError("expected: remote PLAYER open|close|take|put|use|groups|shares ...");
             Player p = Host.Get<Player>(a[0]);
             if (p == Player.m_localPlayer) throw new HostError(a[0] + " plays this game");
             ZNet.RunAs(Uid(p), () => Act(p, a[1], a.Skip(2).ToArray()));
             // A call and its answer each travel a frame.
             Host.Frames(2 * Host.FrameTime);
+            if (a[1] == "open" && Host.Get(a[2]).GetComponentInChildren<Container>() is Container c)
+                Host.Say($"  {a[2]} {(c.IsInUse() && c.GetComponent<ZNetView>().GetZDO().GetOwner() == Uid(p) ? "is open in " + a[0] + "'s game" : "did not open")}");
         }
 
         static void Act(Player p, string verb, string[] w)
@@ -31,8 +34,8 @@ namespace Host
             if (verb == "shares")
             {
                 bool forged = w.Length > 1 && w[0] == "as";
-                long id = (forged ? Host.Get<Player>(w[1]) : p).GetPlayerID();
-                string payload = id + "|" + who + "|" + string.Join(";", w.Skip(forged ? 2 : 0));
+                Player claimed = forged ? Host.Get<Player>(w[1]) : p;
+                string payload = claimed.GetPlayerID() + "|" + claimed.GetPlayerName() + "|" + string.Join(";", w.Skip(forged ? 2 : 0));
                 Host.Say($"  {who}'s game sends cfcg_Shares(\"{payload}\")");
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.GetLocalUID(), "cfcg_Shares", payload);
                 return;
@@ -42,6 +45,13 @@ namespace Host
             Container c = go.GetComponentInChildren<Container>();
             if (verb == "open" && c != null) c.Interact(p, false, false);
             else if (verb == "close") OpenBy(p, c, w[0]).SetInUse(false);
+            else if (verb == "groups" && w.Length > 1)
+            {
+                // What that player's plug-in writes on an object its game owns.
+                ZNetView nv = go.GetComponent<ZNetView>();
+                if (!nv.IsOwner()) throw new HostError(who + "'s game doesn't own " + w[0]);
+                nv.GetZDO().Set("cfcg_groups", w[1]);
+            }
             else if ((verb == "take" || verb == "put") && c != null && w.Length > 2)
             {
                 Inventory chest = OpenBy(p, c, w[0]).GetInventory(), mine = p.GetInventory();

@@ -283,6 +283,14 @@ namespace Host
             Host.Frames(Host.FrameTime);
         }
 
+        /// <summary>`remove NAME`: the thing is taken down, for every game.</summary>
+        [Command("remove")]
+        static void Remove(string[] a)
+        {
+            ZNetScene.instance.Destroy(Host.Get(a[0]));
+            Host.Frames(Host.FrameTime);
+        }
+
         [Command("look")]
         static void Look(string[] a)
         {

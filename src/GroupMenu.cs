@@ -167,7 +167,7 @@ namespace CraftFromContainerGroups
             // Pending values and rows being edited belong to one opening and are all reset here,
             // including the optimistic timers of every switch.
             Optimistic.Clear();
-            _autoOptimisticTime = _orderOptimisticTime = _keepOneOptimisticTime = _dropOptimisticTime = -10f;
+            _autoOptimisticTime = _orderOptimisticTime = _keepOneOptimisticTime = _dropOptimisticTime = _planOptimisticTime = -10f;
             _orderText = "";
             _renaming = null;
             _deleting = null;
@@ -1197,7 +1197,7 @@ namespace CraftFromContainerGroups
         }
 
         private static bool _dropOptimistic;
-        private static float _dropOptimisticTime = -10f;
+        private static float _dropOptimisticTime = _planOptimisticTime = -10f;
 
         // Only for things with a cooking station.
         private static void DrawDropFood()
@@ -1215,7 +1215,7 @@ namespace CraftFromContainerGroups
 
             bool applied = Groups.SetInt(_target, "cfcg_dropfood", next ? 1 : 0);
             if (applied)
-                _dropOptimisticTime = -10f;
+                _dropOptimisticTime = _planOptimisticTime = -10f;
             else
             {
                 _dropOptimistic = next;

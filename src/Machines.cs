@@ -270,6 +270,7 @@ namespace CraftFromContainerGroups
         {
             int added = 0;
             _reentry++;
+            _quiet = true;
             try
             {
                 // MaxFillSteps caps the loop even when times is larger.
@@ -279,7 +280,7 @@ namespace CraftFromContainerGroups
                     added++;
                 }
             }
-            finally { _reentry--; }
+            finally { _quiet = false; _reentry--; }
             return added;
         }
 

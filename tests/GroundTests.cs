@@ -54,13 +54,13 @@ namespace Tests
             var start = new Start();
             start.Run("ground-wisp.txt");
             string[] Objects(int nth) => After(start, "objects", nth).Select(l => l.Split(" at ")[0].Trim()).ToArray();
-            Assert.Equal(new[] { "BepInEx_Manager" }, Objects(0));
-            Assert.Equal(new[] { "BepInEx_Manager", "CFCG_Wisp", "sfx_chest_close(Clone)" }, Objects(1));
+            Assert.Empty(Objects(0));
+            Assert.Equal(new[] { "CFCG_Wisp", "glow", "sfx_chest_close(Clone)" }, Objects(1));
             // The flight is over: the wisp is gone, and so is the sound.
-            Assert.Equal(new[] { "BepInEx_Manager" }, Objects(2));
+            Assert.Empty(Objects(2));
             // ShowWisp off: only the sound; PlaySound off: only the wisp.
-            Assert.Equal(new[] { "BepInEx_Manager", "sfx_chest_close(Clone)" }, Objects(3));
-            Assert.Equal(new[] { "BepInEx_Manager", "CFCG_Wisp" }, Objects(4));
+            Assert.Equal(new[] { "sfx_chest_close(Clone)" }, Objects(3));
+            Assert.Equal(new[] { "CFCG_Wisp", "glow" }, Objects(4));
             Assert.Contains("  items: Wood 14", After(start, "show C"));
         }
     }

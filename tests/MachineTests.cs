@@ -50,8 +50,9 @@ namespace Tests
             Assert.Contains("  fuel = 20", After(start, "show M", 1));
             Assert.Contains("  items: CopperOre 13, Coal 10", After(start, "show C", 1));
             Assert.Contains("  Ann: (none)", After(start, "inv", 1));
-            // The game's "Added" message for each item stays off during the fill.
-            Assert.Empty(start.Lines("Message: Added"));
+            // The game's "Added" message shows for the press itself and stays off for the rest of the fill.
+            Assert.Single(start.Lines("Message: Added CopperOre"));
+            Assert.Single(start.Lines("Message: Added Coal"));
         }
 
         [Fact]

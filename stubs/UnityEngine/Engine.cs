@@ -1,7 +1,5 @@
 // Stand-in for the Unity engine: the player loop. Not part of Unity's API: Engine is this
 // stand-in's own entry point, through which the host runs frames and plays mouse and keyboard.
-using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -31,7 +29,7 @@ namespace UnityEngine
         }
 
         // One input from the host, delivered in the next frame.
-        private sealed class Input
+        private sealed class HostInput
         {
             public KeyCode Key;
             public bool Shift;
@@ -39,23 +37,26 @@ namespace UnityEngine
             public string Text;
         }
 
-        private static readonly List<Input> Pending = new List<Input>();
+        private static readonly List<HostInput> Pending = new List<HostInput>();
         private static readonly List<KeyCode> Release = new List<KeyCode>();
         private static readonly List<Object> Doomed = new List<Object>();
         private static List<DrawnItem> s_drawn = new List<DrawnItem>();
 
         public static IReadOnlyList<DrawnItem> Drawn => s_drawn;
 
-        public static void PressKey(KeyCode key, bool shift) => Pending.Add(new Input { Key = key, Shift = shift });
+        public static void PressKey(KeyCode key, bool shift) => Pending.Add(new HostInput { Key = key, Shift = shift });
 
-        public static void Type(string text) => Pending.Add(new Input { Text = text ?? "" });
+        public static void Type(string text) => Pending.Add(new HostInput { Text = text ?? "" });
 
         public static bool Click(string text)
         {
-            DrawnItem hit = s_drawn.FirstOrDefault(d => d.Text == text || d.Name == text);
+            // "#N" is the Nth item drawn, for a control with no text or name of its own.
+            DrawnItem hit = string.IsNullOrEmpty(text) ? null : text.StartsWith("#") && int.TryParse(text.Substring(1), out int n)
+                ? s_drawn.ElementAtOrDefault(n)
+                : s_drawn.FirstOrDefault(d => d.Text == text || d.Name == text);
             if (hit == null)
                 return false;
-            Pending.Add(new Input { Click = hit.Rect.center });
+            Pending.Add(new HostInput { Click = hit.Rect.center });
             return true;
         }
 
@@ -65,7 +66,7 @@ namespace UnityEngine
             Time.time += dt;
             Time.frameCount++;
 
-            List<Input> inputs = Pending.ToList();
+            List<HostInput> inputs = Pending.ToList();
             Pending.Clear();
             var events = new List<Event>();
             SetInput(inputs, events);
@@ -106,24 +107,24 @@ namespace UnityEngine
         }
 
         // This frame's keys and mouse for Input, and the events they make for OnGUI.
-        private static void SetInput(List<Input> inputs, List<Event> events)
+        private static void SetInput(List<HostInput> inputs, List<Event> events)
         {
-            UnityEngine.Input.Down.Clear();
-            UnityEngine.Input.Up.Clear();
+            Input.Down.Clear();
+            Input.Up.Clear();
             foreach (KeyCode k in Release)
             {
-                UnityEngine.Input.Held.Remove(k);
-                UnityEngine.Input.Up.Add(k);
+                Input.Held.Remove(k);
+                Input.Up.Add(k);
             }
             Release.Clear();
-            foreach (Input i in inputs)
+            foreach (HostInput i in inputs)
             {
                 if (i.Click.HasValue)
                 {
                     Vector2 p = i.Click.Value;
-                    UnityEngine.Input.mousePosition = new Vector3(p.x, Screen.height - p.y, 0f);
-                    UnityEngine.Input.Down.Add(KeyCode.Mouse0);
-                    UnityEngine.Input.Up.Add(KeyCode.Mouse0);
+                    Input.mousePosition = new Vector3(p.x, Screen.height - p.y, 0f);
+                    Input.Down.Add(KeyCode.Mouse0);
+                    Input.Up.Add(KeyCode.Mouse0);
                     events.Add(new Event { type = EventType.MouseDown, mousePosition = p });
                     events.Add(new Event { type = EventType.MouseUp, mousePosition = p });
                 }
@@ -134,10 +135,10 @@ namespace UnityEngine
                 }
                 else
                 {
-                    UnityEngine.Input.Down.Add(i.Key);
-                    UnityEngine.Input.Held.Add(i.Key);
+                    Input.Down.Add(i.Key);
+                    Input.Held.Add(i.Key);
                     Release.Add(i.Key);
-                    if (i.Shift && UnityEngine.Input.Held.Add(KeyCode.LeftShift))
+                    if (i.Shift && Input.Held.Add(KeyCode.LeftShift))
                         Release.Add(KeyCode.LeftShift);
                     events.Add(new Event { type = EventType.KeyDown, keyCode = i.Key, character = CharOf(i.Key, i.Shift) });
                 }

@@ -293,7 +293,7 @@ namespace UnityEngine
     {
         internal const int DefaultFontSize = 13;
 
-        // A container: the screen of one OnGUI call, a window or a group.
+        // A container: the screen of one OnGUI call, or a window.
         private sealed class Container
         {
             public Vector2 Origin;          // in GUI space (before GUI.matrix)
@@ -319,7 +319,7 @@ namespace UnityEngine
             // this pass's measure
             public float SumMin, SumMax, Weight, MaxMin, MaxMax;
             public RectOffset EntryMargin;
-            public float EntryMin, EntryMax, EntryWeight;
+            public float EntryMin, EntryMax;
             public float? FixedHeight;
             public GUILayoutOption[] Options;
         }
@@ -652,7 +652,7 @@ namespace UnityEngine
             Recording.Add(new Engine.DrawnItem(kind, text, screen, color, name));
         }
 
-        // ---- windows and groups ----
+        // ---- windows ----
 
         internal static Rect Window(int id, Rect r, GUI.WindowFunction func, GUIContent title, GUIStyle style, bool layout)
         {
@@ -839,7 +839,6 @@ namespace UnityEngine
             g.EntryMargin = style.margin;
             g.EntryMin = min;
             g.EntryMax = max;
-            g.EntryWeight = weight;
             g.FixedHeight = fixedH;
             StartEntry(parent, min, max, style.margin, weight, out float x, out float y, out float w);
             g.X = x;

@@ -180,7 +180,14 @@ namespace UnityEngine
         {
             this.name = name;
             m_components.Add(new Transform { m_gameObject = this });
+            // Whose code asked for it: the host's `objects` lists what a plug-in made.
+            MadeBy = new System.Diagnostics.StackTrace().GetFrames()
+                .Select(f => f.GetMethod()?.DeclaringType?.Assembly)
+                .Where(a => a != null && a != typeof(GameObject).Assembly).Distinct().ToArray();
         }
+
+        /// <summary>Stand-in only: the assemblies whose code was running when this object was made, innermost first.</summary>
+        public readonly Assembly[] MadeBy;
 
         public Transform transform => (Transform)m_components[0];
         // Camera.main is the camera tagged "MainCamera".
