@@ -144,9 +144,9 @@ namespace Host
         [Command("screen")]
         static void Screen(string[] a)
         {
-            // Numbered, so `click #N` reaches a control with no text.
+            // Numbered, so `click #N` reaches a control with no text; a disabled or faded one is greyed.
             for (int i = 0; i < Engine.Drawn.Count; i++)
-                Say($"  #{i} [{Engine.Drawn[i].Kind}] {Engine.Drawn[i].Text}");
+                Say($"  #{i} [{Engine.Drawn[i].Kind}] {Engine.Drawn[i].Text}" + (Engine.Drawn[i].Color.a < 0.99f ? " (greyed)" : ""));
         }
 
         [Command("objects")]

@@ -305,9 +305,9 @@ namespace CraftFromContainerGroups
                         continue;
                     }
 
-                    // Instance ids in nearest-first order. A chest coming into or leaving reach
-                    // changes the signature even when the count stays the same.
-                    sb.Append(c.GetInstanceID()).Append(',');
+                    // Instance ids in nearest-first order, each with its contents. A chest coming into
+                    // or leaving reach changes the signature even when the count stays the same.
+                    sb.Append(c.GetInstanceID()).Append(':').Append(Util.InventorySig(c.GetInventory())).Append(',');
                     n++;
                 }
             }

@@ -46,9 +46,9 @@ namespace Tests
             Assert.Single(start.Lines("[Transfer] 6x Wood from C"));
             Assert.Single(start.Lines("[Transfer] 12x Wood from C"));
             Assert.Contains("  upgraded Club to quality 3", After(start, "craft Club upgrade", 1));
-            // Resin 5 or Wood 4: C has only 3 Resin, so Wood.
+            // Resin 5, Wood 4 or Stone 3: C has only 3 Resin, so Wood, the first it can complete.
             Assert.Single(start.Lines("[Transfer] 4x Wood from C"));
-            Assert.Contains("  items: Wood 10, Resin 3", After(start, "show C", 3));
+            Assert.Contains("  items: Wood 10, Resin 3, Stone 10", After(start, "show C", 3));
             Assert.Contains("  Ann: Club 3, Torch 1", After(start, "inv"));
         }
 
@@ -97,8 +97,8 @@ namespace Tests
         {
             var start = new Start();
             start.Run("crafting-panel.txt");
-            // Wood found its way into C on its own: the list is redrawn, Club now makeable.
-            Assert.Contains("[Menu] Redrew the crafting list: 1 makeable thanks to chests in range", After(start, "wait 4").Last());
+            // C's owner put Wood in it: the list is redrawn on its own, Club now makeable.
+            Assert.Contains(After(start, "put C Wood 7"), l => l.EndsWith("[Menu] Redrew the crafting list: 1 makeable thanks to chests in range"));
             Assert.Equal(new[] { "  Wood 12/6 0000FFFF" }, After(start, "panel"));
             Assert.Contains("  Wood 6 FFFFFFFF", After(start, "panel", 1));
             Assert.Equal(new[] { "  Wood 16/8 0000FFFF", "  button Wall: can build", "  button Gate: can't build" }, After(start, "panel", 2));

@@ -48,6 +48,8 @@ namespace Tests
             Assert.Equal("  cfcg_groups = ", Groups(start, "C", 2));
             // Bobs is Bob's private group: fine on Ann's C, not on his D (its chip is greyed).
             Assert.Equal("  cfcg_groups = ~b0b0b0b0," + iron, Groups(start, "C", 3));
+            Assert.Contains(After(start, "screen"), l => l.EndsWith("[button] Bobs (greyed)"));
+            Assert.Contains(After(start, "screen"), l => l.EndsWith("[button] Iron"));
             Assert.Equal(new[] { "Message: Only on things you built" }, After(start, "click Add", 1));
             Assert.Null(Groups(start, "D"));
             Assert.Contains("Message: Someone has that chest open", After(start, "click Iron", 3));

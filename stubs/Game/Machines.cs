@@ -59,6 +59,32 @@ internal static class MachineOutput
         drop.m_itemData.m_stack = stack;
         drop.Save();
     }
+
+    // The player's side of adding one fuel to a smelter or cooking station: the game's checks and
+    // message, the fuel taken from the player, the RPC to the owner.
+    public static bool AddFuel(ZNetView nview, Humanoid user, ItemDrop.ItemData item, ItemDrop fuelItem, bool full)
+    {
+        string fuel = fuelItem.m_itemData.m_shared.m_name;
+        if (item != null && item.m_shared.m_name != fuel)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
+            return false;
+        }
+        if (full)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            return false;
+        }
+        if (!user.GetInventory().HaveItem(fuel))
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
+            return false;
+        }
+        user.Message(MessageHud.MessageType.Center, "$msg_added " + fuel);
+        user.GetInventory().RemoveItem(fuel, 1);
+        nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
 }
 
 // Smelters, furnaces and kilns: ore (or wood) is queued, burns fuel while it is processed and comes out
@@ -163,26 +189,7 @@ public class Smelter : MonoBehaviour
 
     private bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
-        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
-        if (item != null && item.m_shared.m_name != fuel)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (!user.GetInventory().HaveItem(fuel))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
-            return false;
-        }
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + fuel);
-        user.GetInventory().RemoveItem(fuel, 1);
-        m_nview.InvokeRPC("RPC_AddFuel");
-        return true;
+        return MachineOutput.AddFuel(m_nview, user, item, m_fuelItem, GetFuel() > m_maxFuel - 1);
     }
 
     // The owner's side: the ore joins the queue.
@@ -440,26 +447,7 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
 
     private bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
-        string fuel = m_fuelItem.m_itemData.m_shared.m_name;
-        if (item != null && item.m_shared.m_name != fuel)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (!user.GetInventory().HaveItem(fuel))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + fuel);
-            return false;
-        }
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + fuel);
-        user.GetInventory().RemoveItem(fuel, 1);
-        m_nview.InvokeRPC("RPC_AddFuel");
-        return true;
+        return MachineOutput.AddFuel(m_nview, user, item, m_fuelItem, GetFuel() > m_maxFuel - 1);
     }
 
     // ---- the owner's side
