@@ -194,12 +194,7 @@ namespace Host
             {
                 Piece piece = go.AddComponent<Piece>();
                 piece.m_name = Token("piece", a[0]);
-                Container c = go.AddComponent<Container>();
-                c.m_name = piece.m_name;
-                c.m_width = 5;
-                c.m_height = 2;
-                c.m_openEffects = Effect("sfx_chest_open");
-                c.m_closeEffects = Effect("sfx_chest_close");
+                AddChest(go, piece);
             });
         }
 
@@ -264,16 +259,19 @@ namespace Host
             piece.m_name = Token("piece", a[0]);
             piece.m_craftingStation = StationKind("workbench");
             piece.m_resources = Needs(a, 2, out _);
-            if (a[0].IndexOf("chest", StringComparison.OrdinalIgnoreCase) >= 0)
-            {
-                Container c = go.AddComponent<Container>();
-                c.m_name = piece.m_name;
-                c.m_width = 5;
-                c.m_height = 2;
-                c.m_openEffects = Effect("sfx_chest_open");
-                c.m_closeEffects = Effect("sfx_chest_close");
-            }
+            if (a[0].IndexOf("chest", StringComparison.OrdinalIgnoreCase) >= 0) AddChest(go, piece);
             Hammer.m_pieces.Add(go);
+        }
+
+        /// <summary>A 5x2 chest with its open and close sounds.</summary>
+        static void AddChest(GameObject go, Piece piece)
+        {
+            Container c = go.AddComponent<Container>();
+            c.m_name = piece.m_name;
+            c.m_width = 5;
+            c.m_height = 2;
+            c.m_openEffects = Effect("sfx_chest_open");
+            c.m_closeEffects = Effect("sfx_chest_close");
         }
 
         [Command("walk")]

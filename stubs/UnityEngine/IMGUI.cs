@@ -500,7 +500,10 @@ namespace UnityEngine
             return GUI.enabled && r.Contains(m) && Top.Clip.Contains(m);
         }
 
-        internal static bool Button(Rect r, GUIContent content, GUIStyle style)
+        internal static bool Button(Rect r, GUIContent content, GUIStyle style) => Pressed(r, content, style, "button", style.normal);
+
+        // A click: pressed down inside the rect, let go inside it.
+        private static bool Pressed(Rect r, GUIContent content, GUIStyle style, string kind, GUIStyleState state)
         {
             int id = NextControlId();
             Event e = Event.current;
@@ -523,41 +526,14 @@ namespace UnityEngine
                     }
                     break;
                 case EventType.Repaint:
-                    Record("button", r, content, style, style.normal, name);
+                    Record(kind, r, content, style, state, name);
                     break;
             }
             return false;
         }
 
-        internal static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style)
-        {
-            int id = NextControlId();
-            Event e = Event.current;
-            string name = ControlNames.TryGetValue(id, out string n) ? n : null;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (Hit(r))
-                    {
-                        GUIUtility.hotControl = id;
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        e.Use();
-                        if (r.Contains(e.mousePosition))
-                            return !value;
-                    }
-                    break;
-                case EventType.Repaint:
-                    Record("toggle", r, content, style, value ? style.onNormal : style.normal, name);
-                    break;
-            }
-            return value;
-        }
+        internal static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style) =>
+            Pressed(r, content, style, "toggle", value ? style.onNormal : style.normal) ? !value : value;
 
         internal static string TextField(Rect r, string text, int maxLength, GUIStyle style)
         {
