@@ -1197,7 +1197,7 @@ namespace CraftFromContainerGroups
         }
 
         private static bool _dropOptimistic;
-        private static float _dropOptimisticTime = _planOptimisticTime = -10f;
+        private static float _dropOptimisticTime = -10f;
 
         // Only for things with a cooking station.
         private static void DrawDropFood()
@@ -1215,7 +1215,7 @@ namespace CraftFromContainerGroups
 
             bool applied = Groups.SetInt(_target, "cfcg_dropfood", next ? 1 : 0);
             if (applied)
-                _dropOptimisticTime = _planOptimisticTime = -10f;
+                _dropOptimisticTime = -10f;
             else
             {
                 _dropOptimistic = next;
