@@ -1,4 +1,4 @@
-// Stand-in for the game's item classes: ItemDrop (its item data; the ground part is in Ground*.cs),
+// Stand-in for the game's item classes: ItemDrop (its item data; the ground part is in Ground.cs),
 // Inventory, ObjectDB, Recipe, StatusEffect, SE_Demister, Fish, Vector2i.
 using System;
 using System.Collections.Generic;
