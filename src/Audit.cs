@@ -16,10 +16,6 @@ namespace CraftFromContainerGroups
         // A change is written once it has rested this long, so a fill of many items is one line.
         private const float SettleSeconds = 1f;
 
-        private static readonly MethodInfo SmelterQueueSize = AccessTools.Method(typeof(Smelter), "GetQueueSize");
-        private static readonly MethodInfo SmelterGetFuel = AccessTools.Method(typeof(Smelter), "GetFuel");
-        private static readonly MethodInfo CookGetFuel = AccessTools.Method(typeof(CookingStation), "GetFuel");
-
         private sealed class Change
         {
             public int Amount;
@@ -140,16 +136,17 @@ namespace CraftFromContainerGroups
 
         // ---------------------------------------------------------------- machines
 
-        private static int QueueOf(Smelter s) => (int)SmelterQueueSize.Invoke(s, null);
-        private static float FuelOf(MethodInfo getFuel, Component m) => (float)getFuel.Invoke(m, null);
+        // The game's own readers, looked up once by Machines; 0 when one is missing.
+        private static int QueueOf(Smelter s) => Machines.Invoke(Machines.SmelterQueueSize, s);
+        private static float FuelOf(MethodInfo getFuel, Component m) => Machines.InvokeF(getFuel, m);
 
         private static void SmelterBefore(Smelter __instance, long sender, out float[] __state)
         {
             __state = null;
             try
             {
-                if (Watching(__instance, sender) && SmelterQueueSize != null && SmelterGetFuel != null)
-                    __state = new[] { QueueOf(__instance), FuelOf(SmelterGetFuel, __instance) };
+                if (Watching(__instance, sender))
+                    __state = new[] { QueueOf(__instance), FuelOf(Machines.SmelterGetFuel, __instance) };
             }
             catch (Exception e) { Plugin.Log.LogWarning("Audit: " + e.Message); }
         }
@@ -169,7 +166,7 @@ namespace CraftFromContainerGroups
             {
                 if (__state != null && __instance.m_fuelItem != null)
                     Note(__instance, sender, "added", __instance.m_fuelItem.m_itemData.m_shared.m_name,
-                        Mathf.RoundToInt(FuelOf(SmelterGetFuel, __instance) - __state[1]));
+                        Mathf.RoundToInt(FuelOf(Machines.SmelterGetFuel, __instance) - __state[1]));
             }
             catch (Exception e) { Plugin.Log.LogWarning("Audit: " + e.Message); }
         }
@@ -196,7 +193,7 @@ namespace CraftFromContainerGroups
             {
                 ZNetView nv = Util.NView(__instance);
                 if (Watching(__instance, sender) && nv != null && nv.IsValid() && __instance.m_slots != null)
-                    __state = new CookState { Slots = SlotsOf(__instance), Fuel = CookGetFuel != null ? FuelOf(CookGetFuel, __instance) : 0f };
+                    __state = new CookState { Slots = SlotsOf(__instance), Fuel = FuelOf(Machines.CookGetFuel, __instance) };
             }
             catch (Exception e) { Plugin.Log.LogWarning("Audit: " + e.Message); }
         }
@@ -213,9 +210,9 @@ namespace CraftFromContainerGroups
                     if (__state.Slots[i].Length > 0) Note(__instance, sender, "took", __state.Slots[i], 1);
                     if (now[i].Length > 0) Note(__instance, sender, "added", now[i], 1);
                 }
-                if (CookGetFuel != null && __instance.m_fuelItem != null)
+                if (__instance.m_fuelItem != null)
                     Note(__instance, sender, "added", __instance.m_fuelItem.m_itemData.m_shared.m_name,
-                        Mathf.RoundToInt(FuelOf(CookGetFuel, __instance) - __state.Fuel));
+                        Mathf.RoundToInt(FuelOf(Machines.CookGetFuel, __instance) - __state.Fuel));
             }
             catch (Exception e) { Plugin.Log.LogWarning("Audit: " + e.Message); }
         }

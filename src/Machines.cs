@@ -31,13 +31,13 @@ namespace CraftFromContainerGroups
 
         private static readonly MethodInfo SmelterOnAddOre = AccessTools.Method(typeof(Smelter), "OnAddOre");
         private static readonly MethodInfo SmelterOnAddFuel = AccessTools.Method(typeof(Smelter), "OnAddFuel");
-        private static readonly MethodInfo SmelterQueueSize = AccessTools.Method(typeof(Smelter), "GetQueueSize");
-        private static readonly MethodInfo SmelterGetFuel = AccessTools.Method(typeof(Smelter), "GetFuel");
+        internal static readonly MethodInfo SmelterQueueSize = AccessTools.Method(typeof(Smelter), "GetQueueSize");
+        internal static readonly MethodInfo SmelterGetFuel = AccessTools.Method(typeof(Smelter), "GetFuel");
         private static readonly MethodInfo CookOnAddFood = AccessTools.Method(typeof(CookingStation), "OnAddFoodSwitch");
         private static readonly MethodInfo CookOnAddFuel = AccessTools.Method(typeof(CookingStation), "OnAddFuelSwitch");
         private static readonly MethodInfo CookHaveDone = AccessTools.Method(typeof(CookingStation), "HaveDoneItem");
         private static readonly MethodInfo CookFreeSlot = AccessTools.Method(typeof(CookingStation), "GetFreeSlot");
-        private static readonly MethodInfo CookGetFuel = AccessTools.Method(typeof(CookingStation), "GetFuel");
+        internal static readonly MethodInfo CookGetFuel = AccessTools.Method(typeof(CookingStation), "GetFuel");
         private static readonly MethodInfo FermenterStatus = AccessTools.Method(typeof(Fermenter), "GetStatus");
         private static readonly MethodInfo ShieldOnAddFuel = AccessTools.Method(typeof(ShieldGenerator), "OnAddFuel");
         private static readonly MethodInfo TurretUseItem = AccessTools.Method(typeof(Turret), "UseItem");
@@ -149,13 +149,13 @@ namespace CraftFromContainerGroups
         /// A missing method or a throwing call reads as 0. For queue size and fuel this means an
         /// empty machine.
         /// </summary>
-        private static int Invoke(MethodInfo m, object target, params object[] args)
+        internal static int Invoke(MethodInfo m, object target, params object[] args)
         {
             try { return m != null ? Convert.ToInt32(m.Invoke(target, args)) : 0; }
             catch { return 0; }
         }
 
-        private static float InvokeF(MethodInfo m, object target)
+        internal static float InvokeF(MethodInfo m, object target)
         {
             try { return m != null ? Convert.ToSingle(m.Invoke(target, null)) : 0f; }
             catch { return 0f; }
