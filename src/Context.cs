@@ -261,6 +261,11 @@ namespace CraftFromContainerGroups
                 return;
             }
 
+            // What we watch has changed: the counts Chests keeps for the menus may be from before it. Dropping
+            // them bumps Chests.Version, so the signature is taken again to match.
+            Chests.InvalidateCache();
+            _menuSig = MenuSignature(p, crafting);
+
             try
             {
                 // Reset before redrawing so the count logged below covers only this redraw.
@@ -269,9 +274,10 @@ namespace CraftFromContainerGroups
 
                 if (crafting && RedrawCrafting != null && InventoryGui.instance != null)
                 {
-                    // Calling UpdateCraftingPanel runs the game's redraw, and GameRedrewCrafting
-                    // may set _gameRedrew again for the next tick.
+                    // Calling UpdateCraftingPanel runs the game's redraw, and GameRedrewCrafting sets
+                    // _gameRedrew; that redraw is ours, so it's cleared again for the next tick to see changes.
                     RedrawCrafting(InventoryGui.instance, false);
+                    _gameRedrew = false;
                     redrew = "crafting list";
                 }
                 else if (building && RecolorBuildMenu() > 0)

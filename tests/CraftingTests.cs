@@ -106,6 +106,17 @@ namespace Tests
         }
 
         [Fact]
+        public void RedrawsAfterAChestChangeReadTheChestAsItIsNow()
+        {
+            var start = new Start();
+            start.Run("crafting-fresh.txt");
+            // Issue 15: each change redraws once with its own count, whichever way the menu counts' age falls.
+            Assert.Equal(new[] { "crafting list: 1", "crafting list: 2", "build menu: 1", "build menu: 2" },
+                start.Lines("[Menu] Redrew the").Select(l => l.Split("Redrew the ")[1].Split(" makeable")[0]));
+            Assert.Contains("  button Throne: can build", After(start, "panel"));
+        }
+
+        [Fact]
         public void KeepChestAmountsVisibleStylesAgainAfterAnotherMod()
         {
             var start = new Start();
