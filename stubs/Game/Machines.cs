@@ -60,6 +60,25 @@ internal static class MachineOutput
         drop.Save();
     }
 
+    // The conversion (of a smelter, cooking station or fermenter) that takes the item named.
+    public static T Conversion<T>(List<T> conversions, Func<T, ItemDrop> from, string name) where T : class
+    {
+        foreach (T c in conversions)
+            if (from(c) != null && from(c).gameObject.name == name) return c;
+        return null;
+    }
+
+    // The first item the inventory holds that one of the conversions takes.
+    public static ItemDrop.ItemData FirstCarried<T>(List<T> conversions, Func<T, ItemDrop> from, Inventory inventory)
+    {
+        foreach (T c in conversions)
+        {
+            ItemDrop.ItemData item = inventory.GetItem(from(c).m_itemData.m_shared.m_name);
+            if (item != null) return item;
+        }
+        return null;
+    }
+
     // The player's side of adding one fuel to a smelter or cooking station: the game's checks and
     // message, the fuel taken from the player, the RPC to the owner.
     public static bool AddFuel(ZNetView nview, Humanoid user, ItemDrop.ItemData item, ItemDrop fuelItem, bool full)
@@ -142,22 +161,9 @@ public class Smelter : MonoBehaviour
 
     private bool IsItemAllowed(string name) => GetItemConversion(name) != null;
 
-    private ItemConversion GetItemConversion(string name)
-    {
-        foreach (ItemConversion c in m_conversion)
-            if (c.m_from != null && c.m_from.gameObject.name == name) return c;
-        return null;
-    }
+    private ItemConversion GetItemConversion(string name) => MachineOutput.Conversion(m_conversion, c => c.m_from, name);
 
-    private ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (ItemConversion c in m_conversion)
-        {
-            ItemDrop.ItemData item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
-    }
+    private ItemDrop.ItemData FindCookableItem(Inventory inventory) => MachineOutput.FirstCarried(m_conversion, c => c.m_from, inventory);
 
     // The user's side: one ore from the user's inventory, sent to the smelter's owner.
     private bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
@@ -374,22 +380,9 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
         return false;
     }
 
-    private ItemConversion GetItemConversion(string name)
-    {
-        foreach (ItemConversion c in m_conversion)
-            if (c.m_from != null && c.m_from.gameObject.name == name) return c;
-        return null;
-    }
+    private ItemConversion GetItemConversion(string name) => MachineOutput.Conversion(m_conversion, c => c.m_from, name);
 
-    private ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (ItemConversion c in m_conversion)
-        {
-            ItemDrop.ItemData item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
-    }
+    private ItemDrop.ItemData FindCookableItem(Inventory inventory) => MachineOutput.FirstCarried(m_conversion, c => c.m_from, inventory);
 
     // E on the station (a spit without a food switch).
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -599,22 +592,9 @@ public class Fermenter : MonoBehaviour, Interactable, Hoverable
         return GetFermentationTime() > m_fermentationDuration ? Status.Ready : Status.Fermenting;
     }
 
-    private ItemConversion GetItemConversion(string name)
-    {
-        foreach (ItemConversion c in m_conversion)
-            if (c.m_from != null && c.m_from.gameObject.name == name) return c;
-        return null;
-    }
+    private ItemConversion GetItemConversion(string name) => MachineOutput.Conversion(m_conversion, c => c.m_from, name);
 
-    private ItemDrop.ItemData FindCookableItem(Inventory inventory)
-    {
-        foreach (ItemConversion c in m_conversion)
-        {
-            ItemDrop.ItemData item = inventory.GetItem(c.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
-    }
+    private ItemDrop.ItemData FindCookableItem(Inventory inventory) => MachineOutput.FirstCarried(m_conversion, c => c.m_from, inventory);
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
