@@ -545,8 +545,11 @@ namespace CraftFromContainerGroups
                 string id = "~" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 _mine[id] = name;
                 // Each old public tag becomes a pending rename to its new private id, so existing
-                // chests follow.
-                ops.Add(new KeyValuePair<string, string>(tag, id));
+                // chests follow. A tag holding the separators can't be stored as one: it is applied
+                // now only, as in Rename.
+                var done = new KeyValuePair<string, string>(tag, id);
+                if (tag.IndexOf(';') >= 0 || tag.IndexOf('>') >= 0) ApplyEverywhere(new List<KeyValuePair<string, string>> { done });
+                else ops.Add(done);
                 RenameInSetting(Plugin.DefaultGroups, tag, id);
             }
             SaveMine();
