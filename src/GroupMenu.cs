@@ -188,18 +188,18 @@ namespace CraftFromContainerGroups
             // search below, a Container comes last, so a machine that also holds a container is
             // taken as the machine.
             Component c = hover.GetComponentInParent<Container>()
-                ?? (Component)hover.GetComponentInParent<Smelter>()
+                ?? hover.GetComponentInParent<Smelter>()
                 ?? hover.GetComponentInParent<CraftingStation>()
-                ?? (Component)hover.GetComponentInParent<CookingStation>()
+                ?? hover.GetComponentInParent<CookingStation>()
                 ?? hover.GetComponentInParent<Fermenter>()
-                ?? (Component)hover.GetComponentInParent<Fireplace>()
+                ?? hover.GetComponentInParent<Fireplace>()
                 ?? (Component)hover.GetComponentInParent<ShieldGenerator>()
                 ?? hover.GetComponentInParent<Turret>();
             System.Type table = EpicLootCompat.GroupableTable;
             // The table type is only tried when nothing else matched, and only when its plugin is
             // loaded.
             if (c == null && table != null)
-                c = (Component)hover.GetComponentInParent(table);
+                c = hover.GetComponentInParent(table);
             if (c != null)
                 return c;
 
@@ -211,14 +211,14 @@ namespace CraftFromContainerGroups
             // Passing true includes inactive children, so a component on a disabled child is still
             // found.
             c = view.GetComponentInChildren<Smelter>(true)
-                ?? (Component)view.GetComponentInChildren<CraftingStation>(true)
+                ?? view.GetComponentInChildren<CraftingStation>(true)
                 ?? view.GetComponentInChildren<CookingStation>(true)
-                ?? (Component)view.GetComponentInChildren<Fermenter>(true)
+                ?? view.GetComponentInChildren<Fermenter>(true)
                 ?? view.GetComponentInChildren<Fireplace>(true)
                 ?? (Component)view.GetComponentInChildren<ShieldGenerator>(true)
                 ?? view.GetComponentInChildren<Turret>(true);
             if (c == null && table != null)
-                c = (Component)view.GetComponentInChildren(table, true);
+                c = view.GetComponentInChildren(table, true);
             if (c == null)
                 c = view.GetComponentInChildren<Container>(true);
             return c;
@@ -665,7 +665,7 @@ namespace CraftFromContainerGroups
                 GUI.enabled = mine.Count > 0;
                 if (GUILayout.Button($"Add my {mine.Count} loaded chests to {which}", Theme.Primary))
                 {
-                    int n = Groups.Bulk(mine.Cast<Component>(), defaults, true);
+                    int n = Groups.Bulk(mine, defaults, true);
                     Player.m_localPlayer?.Message(MessageHud.MessageType.Center, $"Updated {n} chests");
                     Chests.InvalidateCache();
                     Visuals.ForceRefresh();
@@ -926,13 +926,13 @@ namespace CraftFromContainerGroups
             IEnumerable<Component> all;
             switch (kind)
             {
-                case Kind.Containers: all = Chests.AllLoaded().Cast<Component>(); break;
+                case Kind.Containers: all = Chests.AllLoaded(); break;
                 // Destroyed entries are pruned from the shared registry here. Otherwise they would
                 // pile up across scans, since destroyed objects compare equal to null.
-                case Kind.Stations: Registry.Stations.RemoveWhere(x => x == null); all = Registry.Stations.Cast<Component>(); break;
-                case Kind.Smelters: Registry.Smelters.RemoveWhere(x => x == null); all = Registry.Smelters.Cast<Component>(); break;
-                case Kind.Cooking: Registry.Cooking.RemoveWhere(x => x == null); all = Registry.Cooking.Cast<Component>(); break;
-                default: Registry.Fires.RemoveWhere(x => x == null); all = Registry.Fires.Cast<Component>(); break;
+                case Kind.Stations: Registry.Stations.RemoveWhere(x => x == null); all = Registry.Stations; break;
+                case Kind.Smelters: Registry.Smelters.RemoveWhere(x => x == null); all = Registry.Smelters; break;
+                case Kind.Cooking: Registry.Cooking.RemoveWhere(x => x == null); all = Registry.Cooking; break;
+                default: Registry.Fires.RemoveWhere(x => x == null); all = Registry.Fires; break;
             }
 
             // Judge a destroyed object by identity first: it compares equal to null without
@@ -944,7 +944,7 @@ namespace CraftFromContainerGroups
             {
                 // The target itself is never part of its own bulk list. It is compared by its
                 // ZNetView because the component found may sit on a child.
-                if (c == null || Util.NView((Component)c) == _target)
+                if (c == null || Util.NView(c) == _target)
                     continue;
                 if (Vector3.Distance(origin, c.transform.position) > radius)
                     continue;

@@ -377,7 +377,7 @@ namespace CraftFromContainerGroups
             if (nview == null || !nview.IsValid() || c.m_slots == null) return 0;
             int free = 0;
             for (int i = 0; i < c.m_slots.Length; i++)
-                if (((string)(nview.GetZDO().GetString("slot" + i) ?? "")) == "") free++;
+                if ((nview.GetZDO().GetString("slot" + i) ?? "") == "") free++;
             return free;
         }
 
@@ -395,7 +395,7 @@ namespace CraftFromContainerGroups
                 // past the maximum.
                 return Mathf.FloorToInt(fp.m_maxFuel) - Mathf.CeilToInt(nview.GetZDO().GetFloat(ZDOVars.s_fuel));
             },
-            AddOne = (m, sw, user) => ((Fireplace)m).Interact((Humanoid)user, false, true),
+            AddOne = (m, sw, user) => ((Fireplace)m).Interact(user, false, true),
         };
 
         /// <summary>
@@ -424,13 +424,13 @@ namespace CraftFromContainerGroups
             {
                 Names = m => OreNames((Smelter)m),
                 Space = m => ((Smelter)m).m_maxOre - Invoke(SmelterQueueSize, m),
-                AddOne = (m, sw, user) => InvokeB(SmelterOnAddOre, m, sw, (Humanoid)user, null),
+                AddOne = (m, sw, user) => InvokeB(SmelterOnAddOre, m, sw, user, null),
             });
             AddSlot(h, "Smelter fuel", SmelterOnAddFuel, new Slot
             {
                 Names = m => One(((Smelter)m).m_fuelItem),
                 Space = m => ((Smelter)m).m_maxFuel - Mathf.CeilToInt(InvokeF(SmelterGetFuel, m)),
-                AddOne = (m, sw, user) => InvokeB(SmelterOnAddFuel, m, sw, (Humanoid)user, null),
+                AddOne = (m, sw, user) => InvokeB(SmelterOnAddFuel, m, sw, user, null),
             });
             // The food AddOne checks the free slots again before every add, so a repeated fill
             // stops as soon as the station is full.
@@ -439,25 +439,25 @@ namespace CraftFromContainerGroups
                 Names = m => CookNames((CookingStation)m),
                 Space = m => CookFreeSlots((CookingStation)m),
                 AddOne = (m, sw, user) => CookFreeSlots((CookingStation)m) > 0
-                    && InvokeB(CookOnAddFood, m, sw, (Humanoid)user, null),
+                    && InvokeB(CookOnAddFood, m, sw, user, null),
             });
             AddSlot(h, "Cooking station fuel", CookOnAddFuel, new Slot
             {
                 Names = m => One(((CookingStation)m).m_fuelItem),
                 Space = m => ((CookingStation)m).m_maxFuel - Mathf.CeilToInt(InvokeF(CookGetFuel, m)),
-                AddOne = (m, sw, user) => InvokeB(CookOnAddFuel, m, sw, (Humanoid)user, null),
+                AddOne = (m, sw, user) => InvokeB(CookOnAddFuel, m, sw, user, null),
             });
             AddSlot(h, "Ballista ammo", TurretUseItem, new Slot
             {
                 Names = m => TurretAmmoNames((Turret)m),
                 Space = m => ((Turret)m).m_maxAmmo - ((Turret)m).GetAmmo(),
-                AddOne = (m, sw, user) => ((Turret)m).UseItem((Humanoid)user, null),
+                AddOne = (m, sw, user) => ((Turret)m).UseItem(user, null),
             });
             AddSlot(h, "Shield generator fuel", ShieldOnAddFuel, new Slot
             {
                 Names = m => ShieldFuelNames((ShieldGenerator)m),
                 Space = m => ((ShieldGenerator)m).m_maxFuel - Mathf.CeilToInt(InvokeF(ShieldGetFuel, m)),
-                AddOne = (m, sw, user) => InvokeB(ShieldOnAddFuel, m, sw, (Humanoid)user, null),
+                AddOne = (m, sw, user) => InvokeB(ShieldOnAddFuel, m, sw, user, null),
             });
         }
 
