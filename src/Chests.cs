@@ -437,7 +437,7 @@ namespace CraftFromContainerGroups
         /// </summary>
         public static bool KeepsOne(Container c)
         {
-            return Groups.GetInt(Util.NView(c), "cfcg_keep1") != 0;
+            return Groups.GetInt(Util.NView(c), Groups.Keep1Key) != 0;
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace CraftFromContainerGroups
             {
                 // Only the count and remove callbacks are supplied. The item-list and item-data
                 // callbacks are passed as null.
-                object ok = register.Invoke(null, new object[] { "craftfromcontainergroups", null, (Func<string, int>)Count, (Func<string, int, int>)Remove, null });
+                object ok = register.Invoke(null, new object[] { Plugin.Guid, null, (Func<string, int>)Count, (Func<string, int, int>)Remove, null });
                 // Only a true bool result counts as registered. Any other return value leaves Tick
                 // idle.
                 _registered = ok is bool b && b;

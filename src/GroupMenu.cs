@@ -1164,11 +1164,11 @@ namespace CraftFromContainerGroups
             Section("This chest");
             // "cfcg_keep1" is stored as an int on the object, where any value other than 0 means
             // on.
-            bool now = Time.time - _keepOneOptimisticTime < 3f ? _keepOneOptimistic : Groups.GetInt(_target, "cfcg_keep1") != 0;
+            bool now = Time.time - _keepOneOptimisticTime < 3f ? _keepOneOptimistic : Groups.GetInt(_target, Groups.Keep1Key) != 0;
             bool next = SwitchRow("Leave 1 of each item", "Keeps one of everything, so ground pickup still matches", now);
             if (next != now)
             {
-                if (Groups.SetInt(_target, "cfcg_keep1", next ? 1 : 0))
+                if (Groups.SetInt(_target, Groups.Keep1Key, next ? 1 : 0))
                     _keepOneOptimisticTime = -10f;
                 else
                 {
@@ -1183,11 +1183,11 @@ namespace CraftFromContainerGroups
             // The PlanBuild switch is only offered when that plugin is active.
             if (!PlanBuildCompat.Active)
                 return;
-            bool planNow = Time.time - _planOptimisticTime < 3f ? _planOptimistic : Groups.GetInt(_target, "cfcg_planbuild") != 0;
+            bool planNow = Time.time - _planOptimisticTime < 3f ? _planOptimistic : Groups.GetInt(_target, Groups.PlanBuildKey) != 0;
             bool planNext = SwitchRow("Pullable from PlanBuild", "Plan pieces may take what they still need from here", planNow);
             if (planNext == planNow)
                 return;
-            if (Groups.SetInt(_target, "cfcg_planbuild", planNext ? 1 : 0))
+            if (Groups.SetInt(_target, Groups.PlanBuildKey, planNext ? 1 : 0))
                 _planOptimisticTime = -10f;
             else
             {
@@ -1208,12 +1208,12 @@ namespace CraftFromContainerGroups
                 return;
 
             Section("Cooking");
-            bool now = Time.time - _dropOptimisticTime < 3f ? _dropOptimistic : Groups.GetInt(_target, "cfcg_dropfood") != 0;
+            bool now = Time.time - _dropOptimisticTime < 3f ? _dropOptimistic : Groups.GetInt(_target, Groups.DropFoodKey) != 0;
             bool next = SwitchRow("Drop food when done", "Pushes finished food off, so it doesn't burn", now);
             if (next == now)
                 return;
 
-            bool applied = Groups.SetInt(_target, "cfcg_dropfood", next ? 1 : 0);
+            bool applied = Groups.SetInt(_target, Groups.DropFoodKey, next ? 1 : 0);
             if (applied)
                 _dropOptimisticTime = -10f;
             else

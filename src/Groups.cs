@@ -21,7 +21,7 @@ namespace CraftFromContainerGroups
         public const string SetAutoFillRpc = "cfcg_SetAutoFill";
 
         public const string Keep1Key = "cfcg_keep1";         // keep one of the last resource (0 off, 1 yes, -1 ask)
-        public const string OrderKey = "cfcg_order";         // reorder 0 off / 1 yes / -1 smart
+        public const string OrderKey = "cfcg_order";         // one-shot order: how many more a machine pulls
         public const string DropFoodKey = "cfcg_dropfood";   // drop food copies (-1 ask, 1 on, 0 off)
         public const string PlanBuildKey = "cfcg_planbuild"; // find on-hand materials while building (-1 ask, 1 on, 0 off)
         public const string PickKey = "cfcg_pick";           // what a machine pulls (0 anything, else the item's hash)
@@ -423,7 +423,7 @@ namespace CraftFromContainerGroups
             LoadAccess();
             // The id is a random 8-hex-character string with the private mark, e.g. "~3f9a1c0b",
             // unrelated to the name.
-            string id = "~" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string id = PrivateMark + Guid.NewGuid().ToString("N").Substring(0, 8);
             _mine[id] = name;
             SaveMine();
             return id;
@@ -542,7 +542,7 @@ namespace CraftFromContainerGroups
             {
                 string name = NameOnly(tag);
                 if (name.Length == 0) continue;
-                string id = "~" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                string id = PrivateMark + Guid.NewGuid().ToString("N").Substring(0, 8);
                 _mine[id] = name;
                 // Each old public tag becomes a pending rename to its new private id, so existing
                 // chests follow. A tag holding the separators can't be stored as one: it is applied
@@ -643,7 +643,7 @@ namespace CraftFromContainerGroups
         // or config, so the stored lists stay parseable.
         private static string NameOnly(string s) => Clean((s ?? "")
                 .Replace(";", "").Replace(">", "").Replace("=", "").Replace("|", ""))
-            .TrimStart('~').Trim();
+            .TrimStart(PrivateMark).Trim();
 
         private static Dictionary<string, string> _mine = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private static Dictionary<string, SharedGroup> _shared = new Dictionary<string, SharedGroup>(StringComparer.OrdinalIgnoreCase);
@@ -715,7 +715,7 @@ namespace CraftFromContainerGroups
         // derived from the readable name. Public tags keep their readable name.
         public const char PrivateMark = '~';
 
-        public static bool IsPrivate(string tag) => !string.IsNullOrEmpty(tag) && tag[0] == '~';
+        public static bool IsPrivate(string tag) => !string.IsNullOrEmpty(tag) && tag[0] == PrivateMark;
 
         // May this group be used - public, mine, or shared with me.
         public static bool CanSee(string tag)

@@ -623,7 +623,7 @@ namespace CraftFromContainerGroups
         {
             // The pick is stored as the stable hash of the item name, and 0 means no pick. A pick
             // that matches none of the names falls back to the full list.
-            int pick = Groups.GetInt(nview, "cfcg_pick");
+            int pick = Groups.GetInt(nview, Groups.PickKey);
             if (pick == 0) return names;
             // The first name whose stable hash equals the pick becomes the only name the order may
             // pull.
@@ -638,7 +638,7 @@ namespace CraftFromContainerGroups
         /// list.</summary>
         private static List<string> TurretOrderNames(Turret t, ZNetView nview)
         {
-            int pick = Groups.GetInt(nview, "cfcg_pick");
+            int pick = Groups.GetInt(nview, Groups.PickKey);
             if (pick == 0) return TurretAmmoNames(t);
             string picked = null;
             foreach (var a in t.m_allowedAmmo)
@@ -719,7 +719,7 @@ namespace CraftFromContainerGroups
                 {
                     ZNetView nview = Util.NView(cook);
                     if (nview == null || !nview.IsValid()) continue;
-                    if (Groups.GetInt(nview, "cfcg_dropfood") == 0) continue;
+                    if (Groups.GetInt(nview, Groups.DropFoodKey) == 0) continue;
                     if (!InvokeB(CookHaveDone, cook)) continue; // not done (yet): nothing to move
                     // Only the owner's client can remove done items. The note for other clients is
                     // logged at most once a minute per station.
@@ -814,7 +814,7 @@ namespace CraftFromContainerGroups
                     // the same machine.
                     if (nview == null || !nview.IsValid() || !nview.IsOwner()) continue;
                     bool keep = Groups.AutoFill(nview);
-                    int order = Groups.GetInt(nview, "cfcg_order"); // one-shot order, counts down to zero
+                    int order = Groups.GetInt(nview, Groups.OrderKey); // one-shot order, counts down to zero
                     if (!keep && order <= 0) continue;
                     if (Groups.Of(mb).Count == 0) continue;
                     if (mb is Smelter s) AutoSmelter(p, s, nview, keep, order);
@@ -894,7 +894,7 @@ namespace CraftFromContainerGroups
             // Nothing added leaves the stored order unchanged and writes nothing.
             if (added <= 0) return order;
             int left = Mathf.Max(0, order - added);
-            Groups.SetInt(nview, "cfcg_order", left);
+            Groups.SetInt(nview, Groups.OrderKey, left);
             if (Plugin.LogTransfers.Value)
                 Plugin.Log.LogInfo($"[Machine] Order: {left} left");
             return left;
@@ -902,12 +902,12 @@ namespace CraftFromContainerGroups
 
         public static void SetOrder(ZNetView nview, int amount)
         {
-            Groups.SetInt(nview, "cfcg_order", Mathf.Max(0, amount));
+            Groups.SetInt(nview, Groups.OrderKey, Mathf.Max(0, amount));
             // Setting the next tick time to 0 lets the very next AutoTick call run at once.
             _nextAuto = 0f; // start the order on the next tick
         }
 
-        public static int OrderLeft(ZNetView nview) => Groups.GetInt(nview, "cfcg_order");
+        public static int OrderLeft(ZNetView nview) => Groups.GetInt(nview, Groups.OrderKey);
 
         /// <summary>The items an order can run on for this piece, without duplicates, in
         /// the game's own order.</summary>
@@ -960,7 +960,7 @@ namespace CraftFromContainerGroups
         /// restricts on; null when none is set or it isn't valid here.</summary>
         internal static ItemDrop Picked(ZNetView nview)
         {
-            int pick = Groups.GetInt(nview, "cfcg_pick");
+            int pick = Groups.GetInt(nview, Groups.PickKey);
             if (pick == 0) return null;
             foreach (ItemDrop d in OrderChoices(nview))
                 if (PickHash(d) == pick) return d;

@@ -70,7 +70,7 @@ namespace CraftFromContainerGroups
             Load(nview);
             // 0 means no pick. A stored hash that matches none of the current choices also gives
             // null, the same as "whatever it can".
-            int want = Groups.GetInt(nview, "cfcg_pick");
+            int want = Groups.GetInt(nview, Groups.PickKey);
             if (want == 0)
                 return null;
             foreach (ItemDrop d in _choices)
@@ -162,7 +162,7 @@ namespace CraftFromContainerGroups
             Refresh(nview, machine);
 
             // Read once, so every slot this pass compares against the same pick.
-            int chosen = Groups.GetInt(nview, "cfcg_pick");
+            int chosen = Groups.GetInt(nview, Groups.PickKey);
             ItemDrop toggled = null;
             foreach (ItemDrop d in _quick)
             {
@@ -248,7 +248,7 @@ namespace CraftFromContainerGroups
             if (nview == null || !nview.IsValid())
                 return;
 
-            int chosen = Groups.GetInt(nview, "cfcg_pick");
+            int chosen = Groups.GetInt(nview, Groups.PickKey);
 
             GUILayout.Label("PULL ONLY", Theme.Section);
 
@@ -314,8 +314,8 @@ namespace CraftFromContainerGroups
         {
             int hash = Machines.PickHash(d);
             // Clicking the picked item again clears the pick to 0, so the station pulls anything.
-            int next = Groups.GetInt(nview, "cfcg_pick") == hash ? 0 : hash;
-            Groups.SetInt(nview, "cfcg_pick", next);
+            int next = Groups.GetInt(nview, Groups.PickKey) == hash ? 0 : hash;
+            Groups.SetInt(nview, Groups.PickKey, next);
             // Forces a recount on the next Layout so the quick slots re-rank around the new pick.
             _countsAt = -10f;
             if (Plugin.LogTransfers.Value)

@@ -61,7 +61,7 @@ namespace CraftFromContainerGroups
         /// Whether a chest has been allowed to feed plans.
         public static bool Marked(Container c)
         {
-            return c != null && Groups.GetInt(Util.NView(c), "cfcg_planbuild") != 0;
+            return c != null && Groups.GetInt(Util.NView(c), Groups.PlanBuildKey) != 0;
         }
 
         // --- taking and returning -------------------------------------------
