@@ -191,7 +191,7 @@ namespace CraftFromContainerGroups
                     // This never takes more than the stack, the amount still owed, or what the
                     // chest may spare. For example, a stack of 20, 7 owed and 5 spare takes 5.
                     int want = Mathf.Min(Mathf.Min(data.m_stack, amount - removed), spareLeft);
-                    int stackBefore = inv.CountItems(name);
+                    int countBefore = inv.CountItems(name);
 
                     if (!inv.RemoveItem(data, want))
                     {
@@ -200,7 +200,7 @@ namespace CraftFromContainerGroups
 
                     // Progress is measured from the chest's totals, not from RemoveItem's result,
                     // so a removal that changes nothing ends the loop.
-                    int took = stackBefore - inv.CountItems(name);
+                    int took = countBefore - inv.CountItems(name);
                     if (took <= 0)
                     {
                         break;

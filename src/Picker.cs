@@ -27,7 +27,7 @@ namespace CraftFromContainerGroups
         /// Starts in the past, so the first Layout pass counts straight away. Reset and Toggle set
         /// it back here to force a recount.
         /// </summary>
-        private static float _countsAt = -10f;
+        private static float _nextCountAt = -10f;
 
         /// Cursor text: set while painting, shown after the next layout pass.
         private static string _hover, _hoverNext;
@@ -50,7 +50,7 @@ namespace CraftFromContainerGroups
             _choices = new List<ItemDrop>();
             _quick = new List<ItemDrop>();
             Counts.Clear();
-            _countsAt = -10f;
+            _nextCountAt = -10f;
             _hoverNext = null;
             _hover = null;
             _painted = false;
@@ -118,10 +118,10 @@ namespace CraftFromContainerGroups
                 _painted = false;
             }
 
-            if (Time.time < _countsAt)
+            if (Time.time < _nextCountAt)
                 return;
             // At most one count a second: counted at 12.3 s, next at 13.3 s.
-            _countsAt = Time.time + 1f;
+            _nextCountAt = Time.time + 1f;
 
             Counts.Clear();
             HashSet<string> groups = Groups.Of(nview);
@@ -162,13 +162,13 @@ namespace CraftFromContainerGroups
             Refresh(nview, machine);
 
             // Read once, so every slot this pass compares against the same pick.
-            int chosen = Groups.GetInt(nview, Groups.PickKey);
+            int pickedHash = Groups.GetInt(nview, Groups.PickKey);
             ItemDrop toggled = null;
             foreach (ItemDrop d in _quick)
             {
                 Rect r = GUILayoutUtility.GetRect(QuickSize, QuickSize,
                     GUILayout.Width(QuickSize), GUILayout.Height(QuickSize));
-                if (Slot(r, d, Machines.PickHash(d) == chosen))
+                if (Slot(r, d, Machines.PickHash(d) == pickedHash))
                     toggled = d;
                 GUILayout.Space(3f);
             }
@@ -248,7 +248,7 @@ namespace CraftFromContainerGroups
             if (nview == null || !nview.IsValid())
                 return;
 
-            int chosen = Groups.GetInt(nview, Groups.PickKey);
+            int pickedHash = Groups.GetInt(nview, Groups.PickKey);
 
             GUILayout.Label("PULL ONLY", Theme.Section);
 
@@ -267,7 +267,7 @@ namespace CraftFromContainerGroups
                     ItemDrop d = _choices[c];
                     Rect r = GUILayoutUtility.GetRect(CellSize, CellSize,
                         GUILayout.Width(CellSize), GUILayout.Height(CellSize));
-                    if (Slot(r, d, Machines.PickHash(d) == chosen))
+                    if (Slot(r, d, Machines.PickHash(d) == pickedHash))
                         toggled = d;
                 }
                 GUILayout.EndHorizontal();
@@ -317,7 +317,7 @@ namespace CraftFromContainerGroups
             int next = Groups.GetInt(nview, Groups.PickKey) == hash ? 0 : hash;
             Groups.SetInt(nview, Groups.PickKey, next);
             // Forces a recount on the next Layout so the quick slots re-rank around the new pick.
-            _countsAt = -10f;
+            _nextCountAt = -10f;
             if (Plugin.LogTransfers.Value)
                 Plugin.Log.LogInfo("[Machine] " + Util.At(nview) + ": Pull amount "
                     + (next == 0 ? "pulls anything" : "pulls only " + Name(d)));

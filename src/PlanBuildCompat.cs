@@ -125,19 +125,19 @@ namespace CraftFromContainerGroups
                 // Only chests marked for plans.
                 Vector3 here = player.transform.position;
                 // Only chests marked for plans, among the fresh ones in the player's groups.
-                var mine = Chests.Fresh(here, groups).Where(Marked).ToList();
-                if (mine.Count == 0)
+                var planChests = Chests.Fresh(here, groups).Where(Marked).ToList();
+                if (planChests.Count == 0)
                     return;
 
                 // Only chests that are ready can give now; ask for the others so a
                 // later try can use them.
                 bool waiting = false;
-                foreach (KeyValuePair<string, int> want1 in want)
+                foreach (KeyValuePair<string, int> item in want)
                 {
                     int ready = 0;
-                    foreach (Container c in mine)
+                    foreach (Container c in planChests)
                     {
-                        int s = Chests.Spare(c, want1.Key);
+                        int s = Chests.Spare(c, item.Key);
                         if (s <= 0)
                             continue;
                         // Only ready chests' spare counts towards what can be pulled now. The
@@ -152,13 +152,13 @@ namespace CraftFromContainerGroups
                     }
                     // Capped by both the gap and what ready chests spare: want 6 with 4 ready
                     // pulls 4.
-                    int n = Mathf.Min(want1.Value, ready);
+                    int n = Mathf.Min(item.Value, ready);
                     if (n <= 0)
                         continue;
 
                     var ask = new Dictionary<string, int>();
                     // With 3 in the backpack and n 4, this asks for 7.
-                    ask[want1.Key] = pack.CountItems(want1.Key) + n;      // absolute, as it says
+                    ask[item.Key] = pack.CountItems(item.Key) + n;      // absolute, as it says
                     string why;
                     PullTicket took;
                     if (Transfer.PullMissing(player, ask, here, groups, out why, out took, Marked))

@@ -51,29 +51,29 @@ internal static class Transfer
         var inv = p.GetInventory();
 
         // How much is actually MISSING after counting what the player already has.
-        var short_ = new Dictionary<string, int>();
+        var shortfall = new Dictionary<string, int>();
         foreach (var kv in needed)
         {
             int have = inv.CountItems(kv.Key);
             // For example, needing 10 while holding 3 records a shortfall of 7. Items already
             // covered are left out, so an empty shortfall means there is nothing to pull.
-            if (kv.Value - have > 0) short_[kv.Key] = kv.Value - have;
+            if (kv.Value - have > 0) shortfall[kv.Key] = kv.Value - have;
         }
-        if (short_.Count == 0) return true;   // player already has everything.
+        if (shortfall.Count == 0) return true;   // player already has everything.
 
         var from = Chests.Fresh(origin, groups);
         // After this filter, both the reachability check and the error counts see only these
         // chests.
         if (onlyFrom != null) from = from.Where(onlyFrom).ToList();
         // Only chests that are ready are drawn from; the others can only be asked for.
-        var sim = from.Where(Ownership.IsReady).ToList();
+        var ready = from.Where(Ownership.IsReady).ToList();
         // Refreshing before Spare is read means the sums below use current chest contents.
-        foreach (var c in sim) Ownership.Refresh(c);
+        foreach (var c in ready) Ownership.Refresh(c);
 
         // Verify enough is reachable per item before anything moves. When chests that are not ready yet would cover the shortfall, ask for them and let the player try again.
-        foreach (var kv in short_)
+        foreach (var kv in shortfall)
         {
-            int reachable = sim.Sum(c => Chests.Spare(c, kv.Key));
+            int reachable = ready.Sum(c => Chests.Spare(c, kv.Key));
             if (reachable < kv.Value)
             {
                 var asked = from.Where(c => !Ownership.IsReady(c) && Chests.Spare(c, kv.Key) > 0).ToList();
@@ -88,10 +88,10 @@ internal static class Transfer
                 else
                 {
                     // Whose chest is open and holds what we need.
-                    var who = BusyChestWith(origin, groups, kv.Key, out string owner);
+                    var busy = BusyChestWith(origin, groups, kv.Key, out string owner);
                     // An open chest holding the item is named first, because it is the likelier
                     // reason the item counted as unreachable.
-                    failMessage = who ? (owner == "You" ? "Close your open chest first" : owner + " is using that chest") :
+                    failMessage = busy ? (owner == "You" ? "Close your open chest first" : owner + " is using that chest") :
                         $"Not enough {Name(kv.Key)} in your groups ({inv.CountItems(kv.Key) + reachable}/{needed[kv.Key]})";
                 }
                 return false;
@@ -100,10 +100,10 @@ internal static class Transfer
 
         // Execute the pull, chest by chest.
         var moves = new List<Move>();
-        foreach (var kv in short_)
+        foreach (var kv in shortfall)
         {
             int left = kv.Value;
-            foreach (var chest in sim)
+            foreach (var chest in ready)
             {
                 if (left <= 0) break;
                 var cinv = chest.GetInventory();
@@ -237,10 +237,10 @@ internal static class Transfer
         {
             // This is the count held apart from the pulled items. For example, 12 after pulling 7
             // gives 5; holding 9 now means 4 are unused.
-            int spentSince = ticket.CountsAfterPull.TryGetValue(kv.Key, out var base_) ? base_ - kv.Value : 0;
+            int heldBefore = ticket.CountsAfterPull.TryGetValue(kv.Key, out var countAfterPull) ? countAfterPull - kv.Value : 0;
             // Unused is clamped to between 0 and the amount pulled, so it never returns more than
             // came from the chests.
-            int unused = Mathf.Clamp(inv.CountItems(kv.Key, -1, false) - spentSince, 0, kv.Value);
+            int unused = Mathf.Clamp(inv.CountItems(kv.Key, -1, false) - heldBefore, 0, kv.Value);
             if (unused <= 0) continue;
             // The latest moves are walked first, so the earliest chests keep what was used.
             for (int i = ticket.Moves.Count - 1; i >= 0 && unused > 0; i--)
