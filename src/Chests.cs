@@ -29,7 +29,7 @@ namespace CraftFromContainerGroups
 
         private static HashSet<string> _lastEntryGroups;
 
-        private static int _lx, _ly, _lz;
+        private static int _lastEntryX, _lastEntryY, _lastEntryZ;
 
         /// <summary>
         /// Bumped once per change, so anything built from the caches can tell it's out of date.
@@ -86,19 +86,19 @@ namespace CraftFromContainerGroups
             int z = Mathf.RoundToInt(origin.z);
             // The fast path compares the group set by reference, not by contents. A new set with
             // the same names misses here and falls through to the keyed cache.
-            if (_lastEntry != null && ReferenceEquals(groups, _lastEntryGroups) && x == _lx && y == _ly && z == _lz
+            if (_lastEntry != null && ReferenceEquals(groups, _lastEntryGroups) && x == _lastEntryX && y == _lastEntryY && z == _lastEntryZ
                 && Time.time - _lastEntry.Time < DisplayCacheSeconds)
             {
                 return _lastEntry;
             }
 
-            CacheEntry hit = EntrySlow(groups, x, y, z, origin);
-            _lastEntry = hit;
+            CacheEntry entry = EntrySlow(groups, x, y, z, origin);
+            _lastEntry = entry;
             _lastEntryGroups = groups;
-            _lx = x;
-            _ly = y;
-            _lz = z;
-            return hit;
+            _lastEntryX = x;
+            _lastEntryY = y;
+            _lastEntryZ = z;
+            return entry;
         }
 
         private static CacheEntry EntrySlow(HashSet<string> groups, int x, int y, int z, Vector3 origin)

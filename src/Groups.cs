@@ -14,7 +14,7 @@ namespace CraftFromContainerGroups
     {
         // ---------- per-object network data ----------
 
-        public const string ZdoKey = "cfcg_groups";          // list of group tags
+        public const string GroupsKey = "cfcg_groups";          // list of group tags
         public const string SetGroupRpc = "cfcg_SetGroup";
 
         public const string AutoFillKey = "cfcg_autofill";
@@ -38,13 +38,13 @@ namespace CraftFromContainerGroups
             ZDO zdo = nview.GetZDO();
             // The pending local write wins over the object's own value, so the panel shows what
             // was just chosen.
-            if (TryWaiting(zdo, ZdoKey, out Waiting w)) return w.Str;
+            if (TryWaiting(zdo, GroupsKey, out Waiting w)) return w.Str;
             return RawZdo(zdo);
         }
 
         // What the object itself says. Raw (and Of, Display, Can) first overlay the write
         // this client made and is still waiting on.
-        private static string RawZdo(ZDO zdo) => zdo.GetString(ZdoKey, "") ?? "";
+        private static string RawZdo(ZDO zdo) => zdo.GetString(GroupsKey, "") ?? "";
 
         // Parsed (private tags filtered) is cached per raw string: the same lists are asked
         // about over and over.
@@ -113,19 +113,19 @@ namespace CraftFromContainerGroups
             if (nview.IsOwner())
             {
                 WriteGroups(zdo, raw);
-                ForgetWaiting(zdo, ZdoKey);
+                ForgetWaiting(zdo, GroupsKey);
                 return true;
             }
             nview.InvokeRPC(SetGroupRpc, raw);
             // A non-owner returns false, but Raw shows the wanted list from now on until the
             // owner's write arrives or is overtaken.
-            Wait(zdo, ZdoKey, raw, 0, RawZdo(zdo), 0);
+            Wait(zdo, GroupsKey, raw, 0, RawZdo(zdo), 0);
             return false;
         }
 
         private static void WriteGroups(ZDO zdo, string raw)
         {
-            zdo.Set(ZdoKey, raw);
+            zdo.Set(GroupsKey, raw);
         }
 
         public static bool AutoFill(ZNetView nview)
@@ -185,7 +185,7 @@ namespace CraftFromContainerGroups
         private sealed class Waiting
         {
             public ZDOID Id;
-            public string Key;   // ZdoKey for the group list, anything else is an int key
+            public string Key;   // GroupsKey for the group list, anything else is an int key
             public string Str;   // the wanted group list
             public int Num;      // the wanted number
             public string BeforeStr;
@@ -268,14 +268,14 @@ namespace CraftFromContainerGroups
                 // An entry for an object that never comes back into view stays in the map and is
                 // never resent.
                 if (zdo == null) continue; // not in view - kept until it is, or forever if it is gone
-                bool groupKey = w.Key == ZdoKey;
+                bool groupKey = w.Key == GroupsKey;
                 // The write has landed: the object now carries the wanted value.
                 bool shows = groupKey ? RawZdo(zdo) == w.Str : zdo.GetInt(w.Key, 0) == w.Num;
                 // The object shows something other than the value it held when the write was made,
                 // so another change won. The entry is dropped instead of forcing this one over it.
-                bool showsBefore = groupKey ? RawZdo(zdo) != w.BeforeStr : zdo.GetInt(w.Key, 0) != w.BeforeNum;
+                bool overtaken = groupKey ? RawZdo(zdo) != w.BeforeStr : zdo.GetInt(w.Key, 0) != w.BeforeNum;
                 // Removing is allowed here because the loop walks a copy of the keys.
-                if (shows || showsBefore) WaitingWrites.Remove(id);
+                if (shows || overtaken) WaitingWrites.Remove(id);
                 else if (zdo.IsOwner())
                 {
                     // This client owns the object now - the value is written locally.
@@ -399,10 +399,10 @@ namespace CraftFromContainerGroups
 
             // This set keeps the first occurrence order while tags seen on objects in view are
             // appended.
-            var order = new HashSet<string>(list, Cmp);
+            var seen = new HashSet<string>(list, Cmp);
             foreach (ZNetView nview in Registry.AllTaggable())
                 foreach (string tag in Split(Raw(nview)))
-                    if (CanSee(tag) && order.Add(tag)) list.Add(tag);
+                    if (CanSee(tag) && seen.Add(tag)) list.Add(tag);
 
             List<KeyValuePair<string, string>> ops = PendingOps();
             // Tags with a pending rename or delete are hidden so an old name does not reappear in
@@ -492,17 +492,17 @@ namespace CraftFromContainerGroups
             RenameInSetting(Plugin.MyGroups, from, to);
             RenameInSetting(Plugin.DefaultGroups, from, to);
 
-            var done = new KeyValuePair<string, string>(from, to);
+            var edit = new KeyValuePair<string, string>(from, to);
             // A tag holding the separators could not be stored as a pending entry: apply it
             // now only.
-            if (from.IndexOf(';') >= 0 || from.IndexOf('>') >= 0) return ApplyEverywhere(new List<KeyValuePair<string, string>> { done });
+            if (from.IndexOf(';') >= 0 || from.IndexOf('>') >= 0) return ApplyEverywhere(new List<KeyValuePair<string, string>> { edit });
 
             // A pending edit away from the new name would undo this one.
             var ops = new List<KeyValuePair<string, string>>(PendingOps());
             // Example: with pending "a>b" then renaming b to a, the old "a>b" is dropped so the
             // replay does not swap the names back and forth.
             if (to.Length > 0) ops.RemoveAll(o => Cmp.Equals(o.Key, to));
-            ops.Add(done);
+            ops.Add(edit);
             SaveOps(ops);
 
             // The whole pending list is replayed, not just this edit, so chests still carrying
@@ -547,9 +547,9 @@ namespace CraftFromContainerGroups
                 // Each old public tag becomes a pending rename to its new private id, so existing
                 // chests follow. A tag holding the separators can't be stored as one: it is applied
                 // now only, as in Rename.
-                var done = new KeyValuePair<string, string>(tag, id);
-                if (tag.IndexOf(';') >= 0 || tag.IndexOf('>') >= 0) ApplyEverywhere(new List<KeyValuePair<string, string>> { done });
-                else ops.Add(done);
+                var edit = new KeyValuePair<string, string>(tag, id);
+                if (tag.IndexOf(';') >= 0 || tag.IndexOf('>') >= 0) ApplyEverywhere(new List<KeyValuePair<string, string>> { edit });
+                else ops.Add(edit);
                 RenameInSetting(Plugin.DefaultGroups, tag, id);
             }
             SaveMine();

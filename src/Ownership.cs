@@ -180,9 +180,9 @@ internal static class Ownership
             // station through Context.
             if (maker != null && maker is not Container && maker is not CraftingStation)
             {
-                HashSet<string> groups2 = Groups.Of(maker);
-                if (groups2.Count > 0)
-                    foreach (Container c in Chests.Eligible(maker.transform.position, groups2))
+                HashSet<string> makerGroups = Groups.Of(maker);
+                if (makerGroups.Count > 0)
+                    foreach (Container c in Chests.Eligible(maker.transform.position, makerGroups))
                         if (!IsReady(c))
                             Request(c);
             }

@@ -382,14 +382,14 @@ namespace CraftFromContainerGroups
                 if (recipe.m_requireOnlyOneIngredient)
                 {
                     // exactly the same pick as HaveRequirementItems
-                    HashSet<string> greq = Context.GroupsForCrafting(player);
-                    if (greq.Count == 0) return;
+                    HashSet<string> craftGroups = Context.GroupsForCrafting(player);
+                    if (craftGroups.Count == 0) return;
                     if (!PickOneIngredient(recipe, station, quality, multiplier, player.GetInventory(),
-                                           player.transform.position, greq, out string pick, out int pickNeed) || pick == null) return;
+                                           player.transform.position, craftGroups, out string pick, out int pickNeed) || pick == null) return;
                     needed[pick] = pickNeed;
                     // A failed pull may still leave a ticket holding partial moves; the finalizer
                     // returns them.
-                    if (!Transfer.PullMissing(player, needed, player.transform.position, greq, out string pickFail, out _craftTicket) && pickFail != null)
+                    if (!Transfer.PullMissing(player, needed, player.transform.position, craftGroups, out string pickFail, out _craftTicket) && pickFail != null)
                         player.Message(MessageHud.MessageType.Center, pickFail);
                     return;
                 }

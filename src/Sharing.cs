@@ -89,9 +89,9 @@ namespace CraftFromContainerGroups
                 // out the resend interval.
                 if (LastSent.TryGetValue(id, out var prev) && prev.Key == payload
                     && (empty || Time.time - prev.Value < ResendEverySeconds)) return;
-                var zdo = other.GetComponent<ZNetView>();
-                if (zdo == null || !zdo.IsValid()) return;
-                long owner = zdo.GetZDO().GetOwner();
+                var nview = other.GetComponent<ZNetView>();
+                if (nview == null || !nview.IsValid()) return;
+                long owner = nview.GetZDO().GetOwner();
                 // The message goes to the peer that owns the player's object; owner 0 or my own id
                 // means there is no remote game to reach.
                 if (owner == 0 || owner == ZNet.GetUID()) return;
@@ -150,12 +150,12 @@ namespace CraftFromContainerGroups
                 }
                 // The whole list from this player replaces what was held before, so a group
                 // missing from it stops being shared.
-                var gone = Groups.ReplaceSharedFrom(theirId, f[1], theirs);
+                var newNames = Groups.ReplaceSharedFrom(theirId, f[1], theirs);
                 // Chest lookups and markers are cached, so both are reset right away to show the
                 // new set of groups.
                 Chests.InvalidateCache();
                 Visuals.ForceRefresh();
-                foreach (var g in gone) me.Message(MessageHud.MessageType.Center, f[1] + " shared " + g + " with you");
+                foreach (var g in newNames) me.Message(MessageHud.MessageType.Center, f[1] + " shared " + g + " with you");
                 if (Plugin.LogTransfers.Value)
                     Plugin.Log.LogInfo("[Sharing] " + f[1] + " shares " + theirs.Count + " group(s) with you");
             }
@@ -171,8 +171,8 @@ namespace CraftFromContainerGroups
             foreach (var p in Player.GetAllPlayers())
             {
                 if (p == null || p.GetPlayerID() != playerId) continue;
-                var zdo = p.GetComponent<ZNetView>();
-                return zdo != null && zdo.IsValid() && zdo.GetZDO().GetOwner() == sender;
+                var nview = p.GetComponent<ZNetView>();
+                return nview != null && nview.IsValid() && nview.GetZDO().GetOwner() == sender;
             }
             return false;
         }
