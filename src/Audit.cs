@@ -34,15 +34,15 @@ namespace CraftFromContainerGroups
 
         public static void Apply(Harmony h)
         {
-            P(h, "Container.Load", AccessTools.Method(typeof(Container), "Load"), nameof(LoadPrefix), nameof(LoadPostfix));
-            P(h, "Smelter.RPC_AddOre", AccessTools.Method(typeof(Smelter), "RPC_AddOre"), nameof(SmelterBefore), nameof(SmelterOre));
-            P(h, "Smelter.RPC_AddFuel", AccessTools.Method(typeof(Smelter), "RPC_AddFuel"), nameof(SmelterBefore), nameof(SmelterFuel));
-            P(h, "CookingStation.RPC_AddItem", AccessTools.Method(typeof(CookingStation), "RPC_AddItem"), nameof(CookBefore), nameof(CookAfter));
-            P(h, "CookingStation.RPC_RemoveDoneItem", AccessTools.Method(typeof(CookingStation), "RPC_RemoveDoneItem"), nameof(CookBefore), nameof(CookAfter));
-            P(h, "CookingStation.RPC_AddFuel", AccessTools.Method(typeof(CookingStation), "RPC_AddFuel"), nameof(CookBefore), nameof(CookAfter));
+            Patch(h, "Container.Load", AccessTools.Method(typeof(Container), "Load"), nameof(LoadPrefix), nameof(LoadPostfix));
+            Patch(h, "Smelter.RPC_AddOre", AccessTools.Method(typeof(Smelter), "RPC_AddOre"), nameof(SmelterBefore), nameof(SmelterOre));
+            Patch(h, "Smelter.RPC_AddFuel", AccessTools.Method(typeof(Smelter), "RPC_AddFuel"), nameof(SmelterBefore), nameof(SmelterFuel));
+            Patch(h, "CookingStation.RPC_AddItem", AccessTools.Method(typeof(CookingStation), "RPC_AddItem"), nameof(CookBefore), nameof(CookAfter));
+            Patch(h, "CookingStation.RPC_RemoveDoneItem", AccessTools.Method(typeof(CookingStation), "RPC_RemoveDoneItem"), nameof(CookBefore), nameof(CookAfter));
+            Patch(h, "CookingStation.RPC_AddFuel", AccessTools.Method(typeof(CookingStation), "RPC_AddFuel"), nameof(CookBefore), nameof(CookAfter));
         }
 
-        private static void P(Harmony h, string label, MethodBase target, string prefix, string postfix)
+        private static void Patch(Harmony h, string label, MethodBase target, string prefix, string postfix)
         {
             Util.Patch(h, label, target, typeof(Audit), prefix, postfix);
         }
@@ -127,9 +127,9 @@ namespace CraftFromContainerGroups
                 long who = Util.NView(__instance).GetZDO().GetOwner();
                 Dictionary<string, int> now = Counts(__instance);
                 foreach (KeyValuePair<string, int> kv in now)
-                    Note(__instance, who, "put", kv.Key, kv.Value - (__state.TryGetValue(kv.Key, out int b) ? b : 0));
+                    Note(__instance, who, "put", kv.Key, kv.Value - (__state.TryGetValue(kv.Key, out int before) ? before : 0));
                 foreach (KeyValuePair<string, int> kv in __state)
-                    Note(__instance, who, "took", kv.Key, kv.Value - (now.TryGetValue(kv.Key, out int a) ? a : 0));
+                    Note(__instance, who, "took", kv.Key, kv.Value - (now.TryGetValue(kv.Key, out int after) ? after : 0));
             }
             catch (Exception e) { Plugin.Log.LogWarning("Audit: " + e.Message); }
         }

@@ -76,24 +76,24 @@ namespace CraftFromContainerGroups
         public static void Apply(Harmony h)
         {
             ApplySlots(h);
-            P(h, "Fermenter.Interact", AccessTools.Method(typeof(Fermenter), "Interact"), nameof(FermenterPrefix), nameof(FermenterPostfix));
-            P(h, "Fireplace.Interact", AccessTools.Method(typeof(Fireplace), "Interact"), nameof(FirePrefix), nameof(FirePostfix));
-            P(h, "Smelter.OnHoverAddOre", AccessTools.Method(typeof(Smelter), "OnHoverAddOre"), null, nameof(FillHint));
-            P(h, "Smelter.OnHoverAddFuel", AccessTools.Method(typeof(Smelter), "OnHoverAddFuel"), null, nameof(FillHint));
-            P(h, "CookingStation.GetHoverText", AccessTools.Method(typeof(CookingStation), "GetHoverText"), null, nameof(FillHint));
-            P(h, "CookingStation.OnHoverFuelSwitch", AccessTools.Method(typeof(CookingStation), "OnHoverFuelSwitch"), null, nameof(FillHint));
-            P(h, "Fireplace.GetHoverText", AccessTools.Method(typeof(Fireplace), "GetHoverText"), null, nameof(FillHint));
-            P(h, "ShieldGenerator.OnHoverAddFuel", AccessTools.Method(typeof(ShieldGenerator), "OnHoverAddFuel"), null, nameof(FillHint));
-            P(h, "Turret.GetHoverText", AccessTools.Method(typeof(Turret), "GetHoverText"), null, nameof(FillHint));
-            P(h, "CookingStation.Awake", AccessTools.Method(typeof(CookingStation), "Awake"), null, nameof(Register));
-            P(h, "Fermenter.Awake", AccessTools.Method(typeof(Fermenter), "Awake"), null, nameof(Register));
-            P(h, "Fireplace.Start", AccessTools.Method(typeof(Fireplace), "Start"), null, nameof(Register));
-            P(h, "ShieldGenerator.Start", AccessTools.Method(typeof(ShieldGenerator), "Start"), null, nameof(Register));
-            P(h, "Turret.Awake", AccessTools.Method(typeof(Turret), "Awake"), null, nameof(Register));
-            P(h, "Player.Message", AccessTools.Method(typeof(Player), "Message"), nameof(QuietMessage), null);
+            Patch(h, "Fermenter.Interact", AccessTools.Method(typeof(Fermenter), "Interact"), nameof(FermenterPrefix), nameof(FermenterPostfix));
+            Patch(h, "Fireplace.Interact", AccessTools.Method(typeof(Fireplace), "Interact"), nameof(FirePrefix), nameof(FirePostfix));
+            Patch(h, "Smelter.OnHoverAddOre", AccessTools.Method(typeof(Smelter), "OnHoverAddOre"), null, nameof(FillHint));
+            Patch(h, "Smelter.OnHoverAddFuel", AccessTools.Method(typeof(Smelter), "OnHoverAddFuel"), null, nameof(FillHint));
+            Patch(h, "CookingStation.GetHoverText", AccessTools.Method(typeof(CookingStation), "GetHoverText"), null, nameof(FillHint));
+            Patch(h, "CookingStation.OnHoverFuelSwitch", AccessTools.Method(typeof(CookingStation), "OnHoverFuelSwitch"), null, nameof(FillHint));
+            Patch(h, "Fireplace.GetHoverText", AccessTools.Method(typeof(Fireplace), "GetHoverText"), null, nameof(FillHint));
+            Patch(h, "ShieldGenerator.OnHoverAddFuel", AccessTools.Method(typeof(ShieldGenerator), "OnHoverAddFuel"), null, nameof(FillHint));
+            Patch(h, "Turret.GetHoverText", AccessTools.Method(typeof(Turret), "GetHoverText"), null, nameof(FillHint));
+            Patch(h, "CookingStation.Awake", AccessTools.Method(typeof(CookingStation), "Awake"), null, nameof(Register));
+            Patch(h, "Fermenter.Awake", AccessTools.Method(typeof(Fermenter), "Awake"), null, nameof(Register));
+            Patch(h, "Fireplace.Start", AccessTools.Method(typeof(Fireplace), "Start"), null, nameof(Register));
+            Patch(h, "ShieldGenerator.Start", AccessTools.Method(typeof(ShieldGenerator), "Start"), null, nameof(Register));
+            Patch(h, "Turret.Awake", AccessTools.Method(typeof(Turret), "Awake"), null, nameof(Register));
+            Patch(h, "Player.Message", AccessTools.Method(typeof(Player), "Message"), nameof(QuietMessage), null);
         }
 
-        private static void P(Harmony h, string label, MethodBase target, string prefix, string postfix)
+        private static void Patch(Harmony h, string label, MethodBase target, string prefix, string postfix)
         {
             Util.Patch(h, label, target, typeof(Machines), prefix, postfix, null);
         }
@@ -222,11 +222,11 @@ namespace CraftFromContainerGroups
                 // smaller than take. A single-item pull is never retried.
                 if (added == 0 && take > 1)
                 {
-                    int closedCapacity = Chests.Fresh(origin, groups)
+                    int readySpare = Chests.Fresh(origin, groups)
                         .Where(Ownership.IsReady)
                         .Sum(c => Chests.Spare(c, name));
-                    if (closedCapacity > 0 && closedCapacity < take)
-                        added = TryPull(p, name, closedCapacity, origin, groups, ref all, ref lastMsg);
+                    if (readySpare > 0 && readySpare < take)
+                        added = TryPull(p, name, readySpare, origin, groups, ref all, ref lastMsg);
                 }
                 left -= added;
             }
@@ -340,9 +340,9 @@ namespace CraftFromContainerGroups
             // the list stays empty and nothing is pulled.
             if (t.GetAmmo() > 0)
             {
-                GameObject ap = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(t.GetAmmoType()) : null;
-                ItemDrop aid = ap != null ? ap.GetComponent<ItemDrop>() : null;
-                if (aid != null) list.Add(aid.m_itemData.m_shared.m_name);
+                GameObject ammoPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(t.GetAmmoType()) : null;
+                ItemDrop ammoDrop = ammoPrefab != null ? ammoPrefab.GetComponent<ItemDrop>() : null;
+                if (ammoDrop != null) list.Add(ammoDrop.m_itemData.m_shared.m_name);
                 return list;
             }
             HashSet<string> groups = Groups.Of(t);
@@ -415,7 +415,7 @@ namespace CraftFromContainerGroups
             }
             slot.Label = label;
             Slots[target] = slot;
-            P(h, label, target, nameof(SlotPrefix), nameof(SlotPostfix));
+            Patch(h, label, target, nameof(SlotPrefix), nameof(SlotPostfix));
         }
 
         private static void ApplySlots(Harmony h)
@@ -727,7 +727,7 @@ namespace CraftFromContainerGroups
                     {
                         if (Plugin.LogTransfers.Value)
                         {
-                            if (!DropWaitNoted.TryGetValue(cook, out float t0) || Time.time - t0 > 60f)
+                            if (!DropWaitNoted.TryGetValue(cook, out float noted) || Time.time - noted > 60f)
                             {
                                 DropWaitNoted[cook] = Time.time;
                                 Plugin.Log.LogInfo($"[Machine] {Util.At(cook)}: food is done, left for {Chests.PlayerName(nview.GetZDO().GetOwner())} (that game controls it)");
@@ -752,7 +752,7 @@ namespace CraftFromContainerGroups
                     {
                         if (!InvokeB(CookHaveDone, cook))
                             Plugin.Log.LogInfo($"[Machine] {Util.At(cook)}: Drop food when done: dropped {dropped}");
-                        else if (!DropWaitNoted.TryGetValue(cook, out float t1) || Time.time - t1 > 60f)
+                        else if (!DropWaitNoted.TryGetValue(cook, out float noted) || Time.time - noted > 60f)
                         {
                             DropWaitNoted[cook] = Time.time;
                             Plugin.Log.LogInfo($"[Machine] {Util.At(cook)}: Drop food when done: tried {dropped}, food still on it");

@@ -181,14 +181,14 @@ namespace CraftFromContainerGroups
         {
             if (sprite == null || sprite.texture == null) return;
             Texture2D tex = sprite.texture;
-            Rect rr;
+            Rect spriteRect;
             // Reading textureRect can throw for some packed sprites, so the full sprite rect is
             // used instead.
-            try { rr = sprite.textureRect; }
-            catch { rr = sprite.rect; }
+            try { spriteRect = sprite.textureRect; }
+            catch { spriteRect = sprite.rect; }
             // UVs are the sprite's pixel rect divided by the atlas size, so only the sprite's part
             // of a shared texture is drawn.
-            Rect uv = new Rect(rr.x / tex.width, rr.y / tex.height, rr.width / tex.width, rr.height / tex.height);
+            Rect uv = new Rect(spriteRect.x / tex.width, spriteRect.y / tex.height, spriteRect.width / tex.width, spriteRect.height / tex.height);
             Color prev = GUI.color;
             // This multiplies the current GUI alpha, so the icon fades together with an already
             // faded window.

@@ -121,24 +121,24 @@ internal static class Visuals
 
         if (Plugin.ShowLinks.Value)
         {
-            float lr2 = Plugin.Range.Value * Plugin.Range.Value;
+            float linkRangeSqr = Plugin.Range.Value * Plugin.Range.Value;
             // Both ends must already be within visual range, so a pair inside crafting reach but
             // outside view distance draws no line.
             var chests = tagged.Where(t => t.IsChest).ToList();
-            foreach (var a in tagged.Where(t => !t.IsChest))
+            foreach (var station in tagged.Where(t => !t.IsChest))
             foreach (var c in chests)
             {
                 // Links follow the crafting reach, not the marker view distance, so a
                 // line only shows where crafting can really draw from.
-                if ((a.Pos - c.Pos).sqrMagnitude > lr2) continue;
-                string shared = FirstShared(a.Groups, c.Groups);
+                if ((station.Pos - c.Pos).sqrMagnitude > linkRangeSqr) continue;
+                string shared = FirstShared(station.Groups, c.Groups);
                 if (shared == null) continue;
 
                 var lr = GetLine(line++);
                 // Different heights at each end keep the line from lying flat through the pieces'
                 // meshes.
                 lr.SetPosition(0, c.Pos + Vector3.up * 0.5f);  // chest side
-                lr.SetPosition(1, a.Pos + Vector3.up * 0.8f);  // station side
+                lr.SetPosition(1, station.Pos + Vector3.up * 0.8f);  // station side
                 lr.sharedMaterial = MaterialFor(shared);
                 if (!lr.gameObject.activeSelf) lr.gameObject.SetActive(true);
             }
