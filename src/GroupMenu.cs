@@ -355,8 +355,8 @@ namespace CraftFromContainerGroups
             GUI.depth = -100;
             // The caller's colour, matrix and enabled state are saved here and put back at the
             // end, so overlays drawn after this one see what they left.
-            Color w = GUI.color, cw = GUI.backgroundColor, cc = GUI.contentColor;
-            Matrix4x4 gm = GUI.matrix;
+            Color oldColor = GUI.color, oldBackground = GUI.backgroundColor, oldContent = GUI.contentColor;
+            Matrix4x4 oldMatrix = GUI.matrix;
             bool enabled = GUI.enabled;
             var white = Color.white;
             GUI.contentColor = white;
@@ -398,10 +398,10 @@ namespace CraftFromContainerGroups
             // dragging.
             _rect.y = Mathf.Clamp(_rect.y, 0f, Mathf.Max(0f, vh - 40f));
             Picker.DrawPanel(_rect, vw, vh);
-            GUI.matrix = gm;
-            GUI.color = w;
-            GUI.backgroundColor = cw;
-            GUI.contentColor = cc;
+            GUI.matrix = oldMatrix;
+            GUI.color = oldColor;
+            GUI.backgroundColor = oldBackground;
+            GUI.contentColor = oldContent;
             GUI.enabled = enabled;
         }
 
@@ -414,10 +414,10 @@ namespace CraftFromContainerGroups
         {
             // Start from IMGUI's neutral colour state: an overlay that ran just before us may
             // have left a tint behind.
-            Color w = Color.white;
-            GUI.contentColor = w;
-            GUI.backgroundColor = w;
-            GUI.color = w;
+            Color white = Color.white;
+            GUI.contentColor = white;
+            GUI.backgroundColor = white;
+            GUI.color = white;
             GUI.enabled = true;
             if (_player != null)
                 DrawPlayer();
@@ -555,15 +555,15 @@ namespace CraftFromContainerGroups
         // A full-width row with its switch on the right; the whole row toggles it.
         private static bool SwitchRow(string label, string hint, bool on)
         {
-            bool two = !string.IsNullOrEmpty(hint);
-            Rect r = GUILayoutUtility.GetRect(ContentWidth, two ? 44f : 34f, Theme.SwitchRow, GUILayout.ExpandWidth(true));
+            bool twoLines = !string.IsNullOrEmpty(hint);
+            Rect r = GUILayoutUtility.GetRect(ContentWidth, twoLines ? 44f : 34f, Theme.SwitchRow, GUILayout.ExpandWidth(true));
             // The whole row is one invisible button. Text and the switch are painted over it on
             // repaint only.
             bool clicked = GUI.Button(r, GUIContent.none, Theme.SwitchRow);
             if (Event.current.type == EventType.Repaint)
             {
                 float textW = r.width - 66f;
-                if (two)
+                if (twoLines)
                 {
                     GUI.Label(new Rect(r.x + 12f, r.y + 4f, textW, 20f), label, Theme.BodyMiddle);
                     GUI.Label(new Rect(r.x + 12f, r.y + 22f, textW, 18f), hint, Theme.HintMiddle);
@@ -707,7 +707,7 @@ namespace CraftFromContainerGroups
             // one pending action at a time, applied after the rows are drawn
             string renameDone = null;
             string deletedGroup = null;
-            string hidden = null;
+            string hideToggled = null;
 
             foreach (string group in known)
             {
@@ -729,7 +729,7 @@ namespace CraftFromContainerGroups
                     GUILayout.Label(isHidden ? "from " + sharer + " · hidden" : "from " + sharer, Theme.Count, GUILayout.Height(26f));
                     GUILayout.Space(10f);
                     if (GUILayout.Button(isHidden ? "Show" : "Hide", Theme.Small, GUILayout.Width(56f)))
-                        hidden = group;
+                        hideToggled = group;
                 }
                 else if (_renaming == group)
                 {
@@ -757,7 +757,7 @@ namespace CraftFromContainerGroups
                     GUILayout.Label((Groups.IsPrivate(group) ? "private" : "public") + (isHidden ? " · hidden" : ""), Theme.Count, GUILayout.Height(26f));
                     GUILayout.Space(10f);
                     if (Groups.CanHide(group) && GUILayout.Button(isHidden ? "Show" : "Hide", Theme.Small, GUILayout.Width(52f)))
-                        hidden = group;
+                        hideToggled = group;
                     if (GUILayout.Button("Rename", Theme.Small, GUILayout.Width(66f)))
                     {
                         _renaming = group;
@@ -789,12 +789,12 @@ namespace CraftFromContainerGroups
 
             // applied after the rows: flipping the flag mid-draw would have the rest of the
             // list lose or regain its row in that same frame
-            if (hidden != null)
+            if (hideToggled != null)
             {
-                bool next = !Groups.IsHidden(hidden);
-                Groups.SetHidden(hidden, next);
+                bool next = !Groups.IsHidden(hideToggled);
+                Groups.SetHidden(hideToggled, next);
                 Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
-                    next ? "Hid " + Groups.Name(hidden) : "Showing " + Groups.Name(hidden) + " again");
+                    next ? "Hid " + Groups.Name(hideToggled) : "Showing " + Groups.Name(hideToggled) + " again");
             }
 
             if (renameDone != null)
@@ -872,13 +872,13 @@ namespace CraftFromContainerGroups
                 int having = 0;
                 foreach (Component c in list)
                 {
-                    HashSet<string> of = Groups.Of(c);
+                    HashSet<string> itsGroups = Groups.Of(c);
                     // "Missing" counts things that lack at least one of the target's groups.
                     // "Having" counts things in any of them. So one thing can add to both counts,
                     // and the + and − totals need not add up to the row count.
-                    if (!of.IsSupersetOf(groups))
+                    if (!itsGroups.IsSupersetOf(groups))
                         missing++;
-                    if (of.Overlaps(groups))
+                    if (itsGroups.Overlaps(groups))
                         having++;
                 }
 
