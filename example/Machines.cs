@@ -183,7 +183,7 @@ namespace Host
             int n = (int)Host.Num(a[1]);
             Vector3 at = Host.At(a, 2);
             Player by = a.Length > 6 && a[5] == "by" ? Host.Get<Player>(a[6]) : null;
-            long game = by != null ? by.GetComponent<ZNetView>().GetZDO().GetOwner() : ZNet.GetLocalUID();
+            long game = by != null ? World.OwnerOf(by) : ZNet.GetLocalUID();
             int max = Mathf.Max(1, prefab.m_itemData.m_shared.m_maxStackSize);
             ZNet.RunAs(game, () =>
             {

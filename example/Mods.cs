@@ -32,10 +32,10 @@ namespace Host
         static void Table(string[] a)
         {
             Type table = ModType("EpicLoot_UnityLib.EnchantingTable");
-            Localization.instance.AddWord("piece_" + a[0].ToLowerInvariant(), a[0]);
+            string token = World.Token("piece", a[0]);
             World.Build(a[0], Host.At(a, 1), World.Me, go =>
             {
-                go.AddComponent<Piece>().m_name = "$piece_" + a[0].ToLowerInvariant();
+                go.AddComponent<Piece>().m_name = token;
                 go.AddComponent(table);
             });
             Host.Frames(Host.FrameTime);

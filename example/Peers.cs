@@ -7,8 +7,6 @@ namespace Host
 {
     internal static class Peers
     {
-        static long Uid(Player p) => p.GetComponent<ZNetView>().GetZDO().GetOwner();
-
         /// <summary>
         /// `remote PLAYER open|close CHEST`, `take|put CHEST ITEM N`, `take STATION` (E: done food),
         /// `use THING [ITEM]` (E on it, or the item on the switch that takes it),
@@ -21,11 +19,11 @@ namespace Host
             if (a.Length < 2) throw new HostError("expected: remote PLAYER open|close|take|put|use|groups|shares ...");
             Player p = Host.Get<Player>(a[0]);
             if (p == Player.m_localPlayer) throw new HostError(a[0] + " plays this game");
-            ZNet.RunAs(Uid(p), () => Act(p, a[1], a.Skip(2).ToArray()));
+            ZNet.RunAs(World.OwnerOf(p), () => Act(p, a[1], a.Skip(2).ToArray()));
             // A call and its answer each travel a frame.
             Host.Frames(2 * Host.FrameTime);
             if (a[1] == "open" && Host.Get(a[2]).GetComponentInChildren<Container>() is Container c)
-                Host.Say($"  {a[2]} {(c.IsInUse() && c.GetComponent<ZNetView>().GetZDO().GetOwner() == Uid(p) ? "is open in " + a[0] + "'s game" : "did not open")}");
+                Host.Say($"  {a[2]} {(c.IsInUse() && World.OwnerOf(c) == World.OwnerOf(p) ? "is open in " + a[0] + "'s game" : "did not open")}");
         }
 
         static void Act(Player p, string verb, string[] w)
@@ -103,7 +101,7 @@ namespace Host
         {
             Player p = Host.Get<Player>(a[0]);
             if (p == Player.m_localPlayer) throw new HostError(a[0] + " plays this game");
-            int n = ZNet.instance.Disconnect(Uid(p));
+            int n = ZNet.instance.Disconnect(World.OwnerOf(p));
             Host.Say($"  {a[0]} left; {n} objects pass to this game");
             Host.Frames(Host.FrameTime);
         }

@@ -39,7 +39,7 @@ namespace Host
         }
 
         /// <summary>The token of a thing the script names (`$item_copperore`), shown as the script wrote it (`CopperOre`).</summary>
-        static string Token(string kind, string name)
+        internal static string Token(string kind, string name)
         {
             string word = kind + "_" + name.ToLowerInvariant();
             Localization.instance.AddWord(word, name);
@@ -48,7 +48,7 @@ namespace Host
 
         public static Player Me => Player.m_localPlayer != null ? Player.m_localPlayer : throw new HostError("no player yet");
 
-        static long OwnerOf(Component c) => c.GetComponent<ZNetView>().GetZDO().GetOwner();
+        internal static long OwnerOf(Component c) => c.GetComponent<ZNetView>().GetZDO().GetOwner();
 
         /// <summary>The item called NAME (token $item_name), made on first mention.</summary>
         public static ItemDrop Item(string name, int maxStack = 50)
@@ -110,11 +110,15 @@ namespace Host
         }
 
         /// <summary>Builds a networked object as PLAYER's game does (its game owns it), then wakes it.</summary>
-        internal static GameObject Build(string name, Vector3 at, Player by, Action<GameObject> parts)
+        internal static GameObject Build(string name, Vector3 at, Player by, Action<GameObject> parts) =>
+            Spawn(name, at, OwnerOf(by), by.GetPlayerID(), parts);
+
+        /// <summary>Makes a networked object in the game with that uid, then wakes it; a piece gets its creator.</summary>
+        static GameObject Spawn(string name, Vector3 at, long uid, long creator, Action<GameObject> parts)
         {
             EnsureGame();
             GameObject go = null;
-            ZNet.RunAs(OwnerOf(by), () =>
+            ZNet.RunAs(uid, () =>
             {
                 go = new GameObject(name);
                 go.SetActive(false);
@@ -122,7 +126,7 @@ namespace Host
                 go.AddComponent<ZNetView>();
                 parts(go);
                 go.SetActive(true);
-                go.GetComponent<Piece>()?.SetCreator(by.GetPlayerID());
+                go.GetComponent<Piece>()?.SetCreator(creator);
             });
             Host.Named[name] = go;
             return go;
@@ -145,18 +149,11 @@ namespace Host
             Vector3 at = Host.At(a, 1);
             bool local = Player.m_localPlayer == null;
             long uid = local ? ZNet.GetLocalUID() : ZNet.instance.AddPeer(name);
-            GameObject go = null;
-            ZNet.RunAs(uid, () =>
+            GameObject go = Spawn(name, at, uid, 0, o =>
             {
-                go = new GameObject(name);
-                go.SetActive(false);
-                go.transform.position = at;
-                go.AddComponent<ZNetView>();
-                go.AddComponent<Player>();
-                if (local) go.AddComponent<PlayerController>();
-                go.SetActive(true);
+                o.AddComponent<Player>();
+                if (local) o.AddComponent<PlayerController>();
             });
-            Host.Named[name] = go;
             Player p = go.GetComponent<Player>();
             var profile = new PlayerProfile(name);
             if (local)
