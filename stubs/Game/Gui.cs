@@ -118,8 +118,8 @@ public class InventoryGui : MonoBehaviour
         }
         if (m_currentContainer != null)
         {
-            // A chest that went away or that the player left closes the screen.
-            if (m_currentContainer == null || !m_currentContainer.IsInUse()
+            // A chest no longer open, or one the player walked away from, closes the screen.
+            if (!m_currentContainer.IsInUse()
                 || Vector3.Distance(player.transform.position, m_currentContainer.transform.position) > player.m_maxInteractDistance)
                 Hide();
             return;
@@ -175,7 +175,7 @@ public class InventoryGui : MonoBehaviour
         foreach (Piece.Requirement req in m_selectedRecipe.Recipe.m_resources)
         {
             if (req.m_resItem == null || i >= m_recipeRequirementList.Length) continue;
-            if (station != null ? station.m_upgrader != req.m_upgraderResource : req.m_upgraderResource) continue;
+            if (!Player.RequirementApplies(req, station)) continue;
             GameObject line = m_recipeRequirementList[i];
             line.SetActive(true);
             if (SetupRequirement(line.transform, req, player, true, quality, multiplier)) i++;

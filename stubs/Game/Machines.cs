@@ -60,7 +60,21 @@ internal static class MachineOutput
         drop.Save();
     }
 
-    // The conversion (of a smelter, cooking station or fermenter) that takes the item named.
+    // A machine's fuel hover: its fuel and what the switch takes.
+    public static string FuelHover(string name, float fuel, int maxFuel, string fuelName)
+    {
+        return Localization.instance.Localize(name + " ($piece_fuel " + Mathf.CeilToInt(fuel) + "/" + maxFuel
+            + ")\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add " + fuelName);
+    }
+
+    // The shown name of the item whose prefab is named; the prefab name itself when there is none.
+    public static string ShownName(string prefabName)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabName);
+        return prefab != null ? prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : prefabName;
+    }
+
+    // The entry (a conversion, an ammo type, a fuel) that takes the item named.
     public static T Conversion<T>(List<T> conversions, Func<T, ItemDrop> from, string name) where T : class
     {
         foreach (T c in conversions)
@@ -68,7 +82,7 @@ internal static class MachineOutput
         return null;
     }
 
-    // The first item the inventory holds that one of the conversions takes.
+    // The first item the inventory holds that one of the entries takes.
     public static ItemDrop.ItemData FirstCarried<T>(List<T> conversions, Func<T, ItemDrop> from, Inventory inventory)
     {
         foreach (T c in conversions)
@@ -300,11 +314,7 @@ public class Smelter : MonoBehaviour
         return Localization.instance.Localize(m_name + " (" + GetQueueSize() + "/" + m_maxOre + ")\n[<color=yellow><b>$KEY_Use</b></color>] " + m_addOreTooltip);
     }
 
-    private string OnHoverAddFuel()
-    {
-        return Localization.instance.Localize(m_name + " ($piece_fuel " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel
-            + ")\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add " + m_fuelItem.m_itemData.m_shared.m_name);
-    }
+    private string OnHoverAddFuel() => MachineOutput.FuelHover(m_name, GetFuel(), m_maxFuel, m_fuelItem.m_itemData.m_shared.m_name);
 }
 
 // Cooking stations (the spit, the oven): food goes into free slots, is cooked over time and is taken off
@@ -525,9 +535,7 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
         {
             string item = SlotItem(i);
             if (item == "") continue;
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
-            text += "\n" + (prefab != null ? prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : item)
-                    + (SlotDone(i) ? " ($piece_cstand_done)" : "");
+            text += "\n" + MachineOutput.ShownName(item) + (SlotDone(i) ? " ($piece_cstand_done)" : "");
         }
         text += "\n[<color=yellow><b>$KEY_Use</b></color>] " + (HaveDoneItem() ? "$piece_cstand_take" : m_addItemTooltip);
         return Localization.instance.Localize(text);
@@ -535,11 +543,7 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
 
     public string GetHoverName() => Localization.instance.Localize(m_name);
 
-    private string OnHoverFuelSwitch()
-    {
-        return Localization.instance.Localize(m_name + " ($piece_fuel " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel
-            + ")\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add " + m_fuelItem.m_itemData.m_shared.m_name);
-    }
+    private string OnHoverFuelSwitch() => MachineOutput.FuelHover(m_name, GetFuel(), m_maxFuel, m_fuelItem.m_itemData.m_shared.m_name);
 }
 
 // A fermenter takes one base when empty, ferments it for a while, and is tapped for the drinks.
@@ -649,8 +653,7 @@ public class Fermenter : MonoBehaviour, Interactable, Hoverable
     public string GetHoverText()
     {
         string content = GetContent();
-        GameObject prefab = content != "" ? ObjectDB.instance.GetItemPrefab(content) : null;
-        string item = prefab != null ? prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : content;
+        string item = MachineOutput.ShownName(content);
         switch (GetStatus())
         {
             case Status.Empty:
@@ -826,11 +829,7 @@ public class ShieldGenerator : MonoBehaviour, Hoverable
         }
         else
         {
-            foreach (ItemDrop f in m_fuelItems)
-            {
-                item = inventory.GetItem(f.m_itemData.m_shared.m_name);
-                if (item != null) break;
-            }
+            item = MachineOutput.FirstCarried(m_fuelItems, f => f, inventory);
             if (item == null)
             {
                 user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + (m_fuelItems.Count > 0 ? m_fuelItems[0].m_itemData.m_shared.m_name : ""));
@@ -852,8 +851,7 @@ public class ShieldGenerator : MonoBehaviour, Hoverable
     private string OnHoverAddFuel()
     {
         string fuel = m_fuelItems.Count > 0 ? m_fuelItems[0].m_itemData.m_shared.m_name : "";
-        return Localization.instance.Localize(m_name + " ($piece_fuel " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel
-            + ")\n[<color=yellow><b>$KEY_Use</b></color>] $piece_smelter_add " + fuel);
+        return MachineOutput.FuelHover(m_name, GetFuel(), m_maxFuel, fuel);
     }
 
     public string GetHoverText() => m_addFuelSwitch != null ? m_addFuelSwitch.GetHoverText() : Localization.instance.Localize(m_name);
@@ -887,12 +885,7 @@ public class Turret : MonoBehaviour, Interactable, Hoverable
 
     public string GetAmmoType() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("ammoType") : "";
 
-    private bool IsItemAllowed(string name)
-    {
-        foreach (AmmoType a in m_allowedAmmo)
-            if (a.m_ammo != null && a.m_ammo.gameObject.name == name) return true;
-        return false;
-    }
+    private bool IsItemAllowed(string name) => MachineOutput.Conversion(m_allowedAmmo, a => a.m_ammo, name) != null;
 
     private ItemDrop.ItemData FindAmmoItem(Inventory inventory, bool onlyCurrentlyLoadableType)
     {
@@ -905,11 +898,7 @@ public class Turret : MonoBehaviour, Interactable, Hoverable
         return null;
     }
 
-    private string LoadedName()
-    {
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(GetAmmoType());
-        return prefab != null ? prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : GetAmmoType();
-    }
+    private string LoadedName() => MachineOutput.ShownName(GetAmmoType());
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {

@@ -187,7 +187,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
 
     private ZNetView m_nview;
     private Piece m_piece;
-    private Inventory m_inventory;
     private View m_local;
     private Dictionary<long, View> m_remote;
 
@@ -197,7 +196,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_local = NewView();
         m_remote = new Dictionary<long, View>();
-        m_inventory = m_local.Inventory;
         m_piece = GetComponent<Piece>();
         m_nview.RegisterGame<long>("RPC_RequestOpen", RPC_RequestOpen, RequestOpen);
         m_nview.RegisterGame<bool>("RPC_OpenResponse", RPC_OpenResponse, OpenResponse);
@@ -226,7 +224,7 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     public Inventory GetInventory()
     {
         long peer = ZNet.GetUID();
-        if (m_local == null || peer == ZNet.GetLocalUID()) return m_inventory;
+        if (m_local == null || peer == ZNet.GetLocalUID()) return m_local?.Inventory;
         if (!m_remote.TryGetValue(peer, out View v)) m_remote[peer] = v = NewView();
         LoadInto(v);
         return v.Inventory;

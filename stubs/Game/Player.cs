@@ -279,7 +279,7 @@ public class Player : Humanoid
     }
 
     // Only the requirements for the upgrading station's kind count at it, none of those without one.
-    private static bool RequirementApplies(Piece.Requirement req, CraftingStation station)
+    internal static bool RequirementApplies(Piece.Requirement req, CraftingStation station)
     {
         if (station != null) return station.m_upgrader == req.m_upgraderResource;
         return !req.m_upgraderResource;
