@@ -237,8 +237,6 @@ public class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        // A copy of a prefab must not share the prefab's table.
-        m_functions = new Dictionary<string, RoutedMethod>();
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.Replace("(Clone)", "").GetStableHashCode());
         ZNetScene.instance?.AddInstance(m_zdo, this);

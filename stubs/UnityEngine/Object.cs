@@ -120,13 +120,14 @@ namespace UnityEngine
             return (T)map[original];
         }
 
-        // Every instance field of the component's own classes. As Unity's copy does, lists,
-        // arrays and [Serializable] classes are copied, and references into the copied tree
-        // point into the copy.
+        // Every public instance field of the component's own classes, the ones Unity saves; the
+        // others keep what the copy's constructor gave them. As Unity's copy does, lists, arrays
+        // and [Serializable] classes are copied, and references into the copied tree point into
+        // the copy.
         private static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
             for (Type t = from.GetType(); t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
                     f.SetValue(to, CopyValue(f.GetValue(from), map));
         }
 
