@@ -155,7 +155,6 @@ namespace UnityEngine
     {
         public GUIStyle label { get; internal set; }
         public GUIStyle textField { get; internal set; }
-        internal GUIStyle button, toggle, box, window;
 
         // The built-in look, in the sizes the layout works with.
         internal static GUISkin MakeDefault()
@@ -171,12 +170,8 @@ namespace UnityEngine
             skin.name = "GameSkin";
             skin.label = Style(new RectOffset(2, 2, 1, 2), new RectOffset(4, 4, 2, 2), TextAnchor.UpperLeft);
             skin.label.wordWrap = true;
-            skin.button = Style(new RectOffset(6, 6, 3, 3), new RectOffset(4, 4, 3, 3), TextAnchor.MiddleCenter);
             skin.textField = Style(new RectOffset(3, 3, 3, 3), new RectOffset(4, 4, 2, 2), TextAnchor.UpperLeft);
             skin.textField.clipping = TextClipping.Clip;
-            skin.toggle = Style(new RectOffset(15, 0, 3, 0), new RectOffset(4, 4, 2, 2), TextAnchor.UpperLeft);
-            skin.box = Style(new RectOffset(4, 4, 4, 4), new RectOffset(4, 4, 4, 4), TextAnchor.UpperCenter);
-            skin.window = Style(new RectOffset(8, 8, 20, 8), new RectOffset(0, 0, 0, 0), TextAnchor.UpperCenter);
             return skin;
         }
     }
@@ -213,14 +208,9 @@ namespace UnityEngine
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => Imgui.DrawTexture(position, image);
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Imgui.Button(position, content, style);
-        public static bool Toggle(Rect position, bool value, string text) => Imgui.Toggle(position, value, new GUIContent(text), skin.toggle);
 
         public static void SetNextControlName(string name) => Imgui.NextControlName = name;
         public static string GetNameOfFocusedControl() => Imgui.FocusedName();
-        public static void FocusControl(string name) => Imgui.Focus(name);
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
-            => Imgui.Window(id, clientRect, func, new GUIContent(text), skin.window, false);
 
         // Windows stay where they are put.
         public static void DragWindow() { }
@@ -238,12 +228,6 @@ namespace UnityEngine
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
             => Imgui.Button(Imgui.LayoutRect(content, style, options), content, style);
 
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options)
-        {
-            var content = new GUIContent(text);
-            return Imgui.Toggle(Imgui.LayoutRect(content, GUI.skin.toggle, options), value, content, GUI.skin.toggle);
-        }
-
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options)
             => Imgui.TextField(Imgui.LayoutRect(new GUIContent(text), style, options), text, maxLength, style);
 
@@ -259,7 +243,7 @@ namespace UnityEngine
 
         // The window grows down to fit what its function lays out.
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-            => Imgui.Window(id, screenRect, func, content, style, true);
+            => Imgui.Window(id, screenRect, func, content, style);
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Kind.Width, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Kind.Height, height);
@@ -300,6 +284,7 @@ namespace UnityEngine
             public Rect Clip;               // local
             public int Scope;               // control ids and layout caches are per scope
             public LayoutGroup Root;
+            public LayoutGroup Open;        // the innermost open group
         }
 
         private sealed class LayoutGroup
@@ -307,7 +292,6 @@ namespace UnityEngine
             public bool Vertical;
             public LayoutGroup Parent;
             public GUIStyle Style;
-            public RectOffset Padding;
             public int Key;
             public float X, Y, Width;       // the group's rect (height known at the end)
             public float Cursor;            // next free position along the main axis
@@ -318,9 +302,7 @@ namespace UnityEngine
             public float Lerp = 1f, Extra;
             // this pass's measure
             public float SumMin, SumMax, Weight, MaxMin, MaxMax;
-            public RectOffset EntryMargin;
             public float EntryMin, EntryMax;
-            public float? FixedHeight;
             public GUILayoutOption[] Options;
         }
 
@@ -334,7 +316,6 @@ namespace UnityEngine
         private static readonly Dictionary<int, int> ScopeSeq = new Dictionary<int, int>();
         private static readonly Dictionary<int, int> ScopeGroups = new Dictionary<int, int>();
         private static readonly Dictionary<int, string> ControlNames = new Dictionary<int, string>();
-        private static string s_pendingFocus;
         private static int s_keyboardControl;
 
         internal static Vector2 RawMouse = new Vector2(-10000f, -10000f);
@@ -345,11 +326,7 @@ namespace UnityEngine
         internal static int KeyboardControl
         {
             get => s_keyboardControl;
-            set
-            {
-                s_keyboardControl = value;
-                s_pendingFocus = null;
-            }
+            set => s_keyboardControl = value;
         }
 
         private static Container Top => Containers[Containers.Count - 1];
@@ -423,11 +400,9 @@ namespace UnityEngine
             NextControlName = null;
             ScopeSeq.Clear();
             ScopeGroups.Clear();
-            s_open.Clear();
             // the screen itself does not clip; its layout is as wide as the screen
             PushContainer(Vector2.zero, new Rect(-1e7f, -1e7f, 2e7f, 2e7f), scope);
             Top.Root.Width = Screen.width;
-            UpdateMouse();
         }
 
         internal static void End()
@@ -441,9 +416,10 @@ namespace UnityEngine
             var c = new Container { Origin = origin, Clip = clip, Scope = scope };
             c.Root = new LayoutGroup
             {
-                Vertical = true, Style = GUIStyle.none, Padding = new RectOffset(), Key = -1,
+                Vertical = true, Style = GUIStyle.none, Key = -1,
                 X = 0f, Y = 0f, Width = clip.width, Cursor = 0f,
             };
+            c.Open = c.Root;
             Containers.Add(c);
         }
 
@@ -466,11 +442,6 @@ namespace UnityEngine
             if (NextControlName != null)
             {
                 ControlNames[id] = NextControlName;
-                if (s_pendingFocus == NextControlName)
-                {
-                    s_keyboardControl = id;
-                    s_pendingFocus = null;
-                }
                 NextControlName = null;
             }
             else
@@ -481,29 +452,14 @@ namespace UnityEngine
         internal static string FocusedName()
             => s_keyboardControl != 0 && ControlNames.TryGetValue(s_keyboardControl, out string n) ? n : "";
 
-        internal static void Focus(string name)
-        {
-            foreach (var kv in ControlNames)
-                if (kv.Value == name)
-                {
-                    s_keyboardControl = kv.Key;
-                    s_pendingFocus = null;
-                    return;
-                }
-            s_keyboardControl = 0;
-            s_pendingFocus = string.IsNullOrEmpty(name) ? null : name;
-        }
-
         private static bool Hit(Rect r)
         {
             Vector2 m = Event.current.mousePosition;
             return GUI.enabled && r.Contains(m) && Top.Clip.Contains(m);
         }
 
-        internal static bool Button(Rect r, GUIContent content, GUIStyle style) => Pressed(r, content, style, "button", style.normal);
-
         // A click: pressed down inside the rect, let go inside it.
-        private static bool Pressed(Rect r, GUIContent content, GUIStyle style, string kind, GUIStyleState state)
+        internal static bool Button(Rect r, GUIContent content, GUIStyle style)
         {
             int id = NextControlId();
             Event e = Event.current;
@@ -526,14 +482,11 @@ namespace UnityEngine
                     }
                     break;
                 case EventType.Repaint:
-                    Record(kind, r, content, style, state, name);
+                    Record("button", r, content, style, style.normal, name);
                     break;
             }
             return false;
         }
-
-        internal static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style) =>
-            Pressed(r, content, style, "toggle", value ? style.onNormal : style.normal) ? !value : value;
 
         internal static string TextField(Rect r, string text, int maxLength, GUIStyle style)
         {
@@ -547,7 +500,6 @@ namespace UnityEngine
                     if (Hit(r))
                     {
                         s_keyboardControl = id;
-                        s_pendingFocus = null;
                         GUIUtility.hotControl = id;
                         e.Use();
                     }
@@ -630,13 +582,13 @@ namespace UnityEngine
 
         // ---- windows ----
 
-        internal static Rect Window(int id, Rect r, GUI.WindowFunction func, GUIContent title, GUIStyle style, bool layout)
+        internal static Rect Window(int id, Rect r, GUI.WindowFunction func, GUIContent title, GUIStyle style)
         {
-            if (Event.current.type == EventType.Repaint && title.text.Length > 0)
-                Record("box", r, title, style, style.normal, null);
+            if (title.text.Length > 0)
+                Draw("box", r, title, style);
             RectOffset pad = style.padding;
-            // a layout window grows down to fit, so only its sides clip
-            Rect clip = layout ? new Rect(0f, 0f, r.width, float.MaxValue / 4f) : new Rect(0f, 0f, r.width, r.height);
+            // the window grows down to fit, so only its sides clip
+            Rect clip = new Rect(0f, 0f, r.width, float.MaxValue / 4f);
             PushContainer(r.position, clip, id);
             LayoutGroup root = Top.Root;
             root.X = pad.left;
@@ -659,27 +611,14 @@ namespace UnityEngine
                 GUI.contentColor = content;
                 GUI.backgroundColor = background;
                 GUI.enabled = enabled;
-                if (layout)
-                    r.height = Mathf.Max(r.height, bottom);
+                r.height = Mathf.Max(r.height, bottom);
             }
             return r;
         }
 
         // ---- layout ----
 
-        private static LayoutGroup Current
-        {
-            get
-            {
-                LayoutGroup g = Top.Root;
-                while (g != null && s_open.TryGetValue(g, out LayoutGroup child))
-                    g = child;
-                return g;
-            }
-        }
-
-        // the innermost open group under each group
-        private static readonly Dictionary<LayoutGroup, LayoutGroup> s_open = new Dictionary<LayoutGroup, LayoutGroup>();
+        private static LayoutGroup Current => Top.Open;
 
         internal static Rect LayoutRect(GUIContent content, GUIStyle style, GUILayoutOption[] options)
         {
@@ -754,8 +693,8 @@ namespace UnityEngine
             if (g.Vertical)
             {
                 y = g.Cursor + (g.Any ? Mathf.Max(g.PrevMargin.bottom, margin.top) : margin.top);
-                x = g.X + g.Padding.left + margin.left;
-                float avail = g.Width - g.Padding.horizontal - margin.horizontal;
+                x = g.X + g.Style.padding.left + margin.left;
+                float avail = g.Width - g.Style.padding.horizontal - margin.horizontal;
                 w = weight > 0f ? avail : Mathf.Min(Mathf.Max(min, Mathf.Min(max, avail)), max);
                 g.Cursor = y;
                 g.MaxMin = Mathf.Max(g.MaxMin, min + margin.horizontal);
@@ -766,7 +705,7 @@ namespace UnityEngine
             {
                 float gap = g.Any ? Mathf.Max(g.PrevMargin.right, margin.left) : margin.left;
                 x = g.Cursor + gap;
-                y = g.Y + g.Padding.top + margin.top;
+                y = g.Y + g.Style.padding.top + margin.top;
                 w = Mathf.Lerp(min, max, g.Lerp) + weight * g.Extra;
                 g.Cursor = x;
                 g.SumMin += gap + min;
@@ -810,12 +749,10 @@ namespace UnityEngine
             ScopeGroups[scope] = index + 1;
             Measures.TryGetValue((scope, index), out Measure m);
 
-            var g = new LayoutGroup { Vertical = vertical, Parent = parent, Style = style, Padding = style.padding, Key = index, Options = options };
+            var g = new LayoutGroup { Vertical = vertical, Parent = parent, Style = style, Key = index, Options = options };
             GroupSize(style, options, m, out float min, out float max, out float weight, out float? fixedH);
-            g.EntryMargin = style.margin;
             g.EntryMin = min;
             g.EntryMax = max;
-            g.FixedHeight = fixedH;
             StartEntry(parent, min, max, style.margin, weight, out float x, out float y, out float w);
             g.X = x;
             g.Y = y;
@@ -836,7 +773,7 @@ namespace UnityEngine
                     g.Extra = (avail - m.Max) / m.Weight;
                 }
             }
-            s_open[parent] = g;
+            Top.Open = g;
         }
 
         internal static void EndLayoutGroup()
@@ -845,12 +782,10 @@ namespace UnityEngine
             if (g == null || g.Parent == null)
                 return;
             LayoutGroup parent = g.Parent;
-            s_open.Remove(parent);
-            s_open.Remove(g);
+            Top.Open = parent;
             float contentH = g.Vertical
-                ? g.Cursor + (g.Any ? g.PrevMargin.bottom : 0f) - g.Y - g.Padding.top
+                ? g.Cursor + (g.Any ? g.PrevMargin.bottom : 0f) - g.Y - g.Style.padding.top
                 : g.Cross;
-            float h = g.FixedHeight ?? contentH + g.Padding.vertical;
             var m = new Measure
             {
                 Min = g.Vertical ? g.MaxMin : g.SumMin + (g.Any ? g.PrevMargin.right : 0f),
@@ -859,18 +794,19 @@ namespace UnityEngine
             };
             Measures[(Top.Scope, g.Key)] = m;
             // the parent counted this group at the size measured last pass: count it as it is now
-            GroupSize(g.Style, g.Options, m, out float min, out float max, out _, out _);
+            GroupSize(g.Style, g.Options, m, out float min, out float max, out _, out float? fixedH);
+            float h = fixedH ?? contentH + g.Style.padding.vertical;
             if (parent.Vertical)
             {
-                parent.MaxMin = Mathf.Max(parent.MaxMin, min + g.EntryMargin.horizontal);
-                parent.MaxMax = Mathf.Max(parent.MaxMax, max + g.EntryMargin.horizontal);
+                parent.MaxMin = Mathf.Max(parent.MaxMin, min + g.Style.margin.horizontal);
+                parent.MaxMax = Mathf.Max(parent.MaxMax, max + g.Style.margin.horizontal);
             }
             else
             {
                 parent.SumMin += min - g.EntryMin;
                 parent.SumMax += max - g.EntryMax;
             }
-            FinishEntry(parent, h, g.EntryMargin);
+            FinishEntry(parent, h, g.Style.margin);
             Advance(parent, g.Width);
             LastRect = new Rect(g.X, g.Y, g.Width, h);
         }

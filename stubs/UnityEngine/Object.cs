@@ -90,7 +90,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object
             => Live.OfType<T>().Where(o => o && (o is Component c ? c.gameObject : o as GameObject)?.activeInHierarchy == true).ToArray();
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => Clone(original, null, position, rotation);
@@ -205,6 +204,12 @@ namespace UnityEngine
                 return;
             bool was = activeInHierarchy;
             m_activeSelf = value;
+            ActivationChanged(was);
+        }
+
+        // Wakes or puts to sleep the tree whose active state went from `was` to what it is now.
+        internal void ActivationChanged(bool was)
+        {
             if (!was && activeInHierarchy)
                 WakeTree();
             else if (was && !activeInHierarchy)
@@ -240,7 +245,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.m_gameObject = this;
             m_components.Add(c);
-            if (c is Behaviour b && activeInHierarchy && !m_building)
+            if (c is Behaviour b)
                 b.Activate();
             return c;
         }
@@ -404,8 +409,6 @@ namespace UnityEngine
                 if (m_enabled == value)
                     return;
                 m_enabled = value;
-                if (!m_gameObject.activeInHierarchy || m_gameObject.m_building)
-                    return;
                 if (value) Activate();
                 else Deactivate();
             }
@@ -416,6 +419,8 @@ namespace UnityEngine
         // Awake once, the first time the object is active; OnEnable each time it turns on.
         internal void Activate()
         {
+            if (!m_gameObject.activeInHierarchy || m_gameObject.m_building)
+                return;
             if (!m_awoken)
             {
                 m_awoken = true;
@@ -522,14 +527,9 @@ namespace UnityEngine
                 Vector3 ps = p != null ? p.lossyScale : Vector3.one;
                 m_localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
             }
-            if (!wasActive && m_gameObject.activeInHierarchy)
-                m_gameObject.WakeTree();
-            else if (wasActive && !m_gameObject.activeInHierarchy)
-                m_gameObject.SleepTree();
+            m_gameObject.ActivationChanged(wasActive);
         }
 
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         // A child by name, or a path of names like "a/b".
         public Transform Find(string n)

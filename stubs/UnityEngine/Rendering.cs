@@ -4,7 +4,6 @@
 // settings it is given.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using UnityEngine.Rendering;
 
@@ -33,7 +32,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
-        private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
 
         public Material(Shader shader) { this.shader = shader; }
 
@@ -42,7 +40,6 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             m_colors = new Dictionary<string, Color>(source.m_colors);
-            m_floats = new Dictionary<string, float>(source.m_floats);
         }
 
         public Shader shader { get; set; }
@@ -53,11 +50,9 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
-        public bool HasProperty(string name) => m_colors.ContainsKey(name) || m_floats.ContainsKey(name);
+        public bool HasProperty(string name) => m_colors.ContainsKey(name);
         public void SetColor(string name, Color value) => m_colors[name] = value;
         public Color GetColor(string name) => m_colors.TryGetValue(name, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
-        public void SetFloat(string name, float value) => m_floats[name] = value;
-        public float GetFloat(string name) => m_floats.TryGetValue(name, out float f) ? f : 0f;
     }
 
     public class Texture : Object
@@ -88,7 +83,6 @@ namespace UnityEngine
             Array.Copy(colors, m_pixels, colors.Length);
         }
 
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
 
         // Uploads to the GPU in Unity; there is none here.
         public void Apply() { }
@@ -214,8 +208,6 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
 
         public int positionCount
         {
@@ -314,12 +306,9 @@ namespace UnityEngine
 
     public static class Time
     {
-        private static readonly Stopwatch Clock = Stopwatch.StartNew();
-
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
     }
 
     public static class Input
