@@ -63,7 +63,6 @@ namespace Host
             shared.m_name = Token("item", name);
             shared.m_maxStackSize = maxStack;
             shared.m_maxQuality = maxStack > 1 ? 1 : 4;
-            shared.m_itemType = maxStack > 1 ? ItemDrop.ItemType.Material : ItemDrop.ItemType.OneHandedWeapon;
             // Its icon is named after it, so a drawn icon reads as the item.
             Texture2D tex = new Texture2D(32, 32) { name = name };
             shared.m_icons = new[] { Sprite.Create(tex, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f)) };
@@ -160,7 +159,6 @@ namespace Host
             {
                 profile.Load();
                 _profile = profile;
-                Game.instance.m_playerProfile = profile;
                 ZNet.instance.SetPeerName(uid, name);
                 p.SetLocalPlayer();
                 profile.LoadPlayerData(p);

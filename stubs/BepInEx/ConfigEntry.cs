@@ -53,7 +53,6 @@ namespace BepInEx.Configuration
         }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -75,8 +74,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) +

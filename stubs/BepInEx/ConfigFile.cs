@@ -29,7 +29,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<ConfigDefinition, List<string>> _orphanComments = new Dictionary<ConfigDefinition, List<string>>();
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
 
@@ -93,7 +92,7 @@ namespace BepInEx.Configuration
                 OrphanedEntries.Remove(configDefinition);
                 entry.SetSerializedValue(homeless);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -130,7 +129,7 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged()
         {
-            if (SaveOnConfigSet) Save();
+            Save();
         }
     }
 }

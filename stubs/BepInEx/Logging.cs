@@ -32,7 +32,6 @@ namespace BepInEx.Logging
 
         public void Log(LogLevel level, object data) => LogOutput.Write($"[{level,-7}:{SourceName,10}] {data}");
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);

@@ -319,7 +319,6 @@ public class Hud : MonoBehaviour
     }
 
     // The stand-in's own, for the host: the piece the mouse is over in the build panel (null for none).
-    public void SetHoveredPiece(Piece piece) => m_hoveredPiece = piece;
 
     private void SetupPieceInfo(Piece piece, Player player)
     {

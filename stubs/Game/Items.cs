@@ -21,38 +21,12 @@ public struct Vector2i
 
 public partial class ItemDrop : MonoBehaviour
 {
-    public enum ItemType
-    {
-        None,
-        Material,
-        Consumable,
-        OneHandedWeapon,
-        Bow,
-        Shield,
-        Helmet,
-        Chest,
-        Ammo,
-        Customization,
-        Legs,
-        Hands,
-        Trophy,
-        TwoHandedWeapon,
-        Torch,
-        Misc,
-        Shoulder,
-        Utility,
-        Tool,
-        AmmoNonEquipable,
-        Fish,
-    }
-
     [Serializable]
     public class SharedData
     {
         public string m_name = "";
         public string m_description = "";
         public string m_dlc = "";
-        public ItemType m_itemType = ItemType.Material;
         public Sprite[] m_icons = new Sprite[0];
         public int m_maxStackSize = 1;
         public int m_maxQuality = 1;
@@ -82,9 +56,6 @@ public partial class ItemDrop : MonoBehaviour
 
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
 
-        public bool IsEquipable() => m_shared.m_itemType >= ItemType.OneHandedWeapon && m_shared.m_itemType != ItemType.Material
-            && m_shared.m_itemType != ItemType.Consumable && m_shared.m_itemType != ItemType.Trophy && m_shared.m_itemType != ItemType.Misc;
-
         public override string ToString() => m_shared.m_name + " x" + m_stack;
     }
 
@@ -112,12 +83,8 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
     private void Changed() => m_onChanged?.Invoke();
 
@@ -417,20 +384,6 @@ public class ObjectDB : MonoBehaviour
     {
         foreach (GameObject go in m_items)
             if (go != null && go.name.GetStableHashCode() == hash) return go;
-        return null;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe r in m_recipes)
-            if (r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        return null;
-    }
-
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        foreach (StatusEffect se in m_StatusEffects)
-            if (se != null && se.name.GetStableHashCode() == nameHash) return se;
         return null;
     }
 }

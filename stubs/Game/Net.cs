@@ -60,7 +60,6 @@ public struct ZDOID : IEquatable<ZDOID>
         ID = id;
     }
 
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
     public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
@@ -176,7 +175,6 @@ public class ZDOMan
         instance = this;
     }
 
-    public static long GetSessionID() => ZNet.GetUID();
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash = 0)
     {
@@ -278,7 +276,6 @@ public class ZNetView : MonoBehaviour
     internal void RegisterGame<T, U>(string name, Action<long, T, U> handler, Action<long, T, U> plain) => Add(name, handler, plain);
     internal void RegisterGame<T, U, V>(string name, Action<long, T, U, V> handler, Action<long, T, U, V> plain) => Add(name, handler, plain);
 
-    public void Unregister(string name) => m_functions.Remove(name);
 
     // To the object's owner.
     public void InvokeRPC(string method, params object[] parameters)
@@ -430,7 +427,6 @@ public class ZNet : MonoBehaviour
     private readonly Queue<Action> m_inFlight = new Queue<Action>();
     private readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
 
-    public bool m_isServer = true;
 
     private void Awake()
     {
@@ -462,8 +458,6 @@ public class ZNet : MonoBehaviour
     // Stand-in's own: the uid of this game, whatever peer is acting.
     public static long GetLocalUID() => s_localUid;
 
-    public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
 
     // The world's clock, shared by every peer: it runs with game time.
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(Time.time);
@@ -529,7 +523,6 @@ public class ZNet : MonoBehaviour
         return m_players;
     }
 
-    public int GetNrOfPlayers() => GetPlayerList().Count;
 }
 
 public class ZRoutedRpc

@@ -70,7 +70,6 @@ public class Piece : MonoBehaviour
 
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator) : 0L;
 
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
     public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
 
@@ -111,23 +110,6 @@ public class CraftingStation : MonoBehaviour, Interactable, Hoverable
             if (Vector3.Distance(s.transform.position, point) < s.GetStationBuildRange()) return s;
         }
         return null;
-    }
-
-    public static CraftingStation FindClosestStationInRange(string name, Vector3 point, float range)
-    {
-        CraftingStation best = null;
-        float bestDist = range;
-        foreach (CraftingStation s in m_allStations)
-        {
-            if (s == null || s.m_name != name) continue;
-            float d = Vector3.Distance(s.transform.position, point);
-            if (d <= bestDist)
-            {
-                best = s;
-                bestDist = d;
-            }
-        }
-        return best;
     }
 
     public float GetStationBuildRange() => m_rangeBuild;
@@ -361,22 +343,10 @@ public class PrivateArea : MonoBehaviour
 
     public bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
 
-    public void SetEnabled(bool enabled)
-    {
-        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled);
-    }
-
     public bool IsPermitted(long playerID)
     {
         string list = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_permitted) : "";
         return list.Split(',').Contains(playerID.ToString());
-    }
-
-    public void AddPermitted(long playerID)
-    {
-        if (m_nview == null || !m_nview.IsOwner() || IsPermitted(playerID)) return;
-        string list = m_nview.GetZDO().GetString(ZDOVars.s_permitted);
-        m_nview.GetZDO().Set(ZDOVars.s_permitted, list.Length == 0 ? playerID.ToString() : list + "," + playerID);
     }
 
     public bool HaveLocalAccess()
@@ -437,7 +407,6 @@ public class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 
     // Makes each enabled effect's prefab at the spot.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
@@ -503,7 +472,6 @@ public class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
     public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
-    public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 }
 
 public class DLCMan : MonoBehaviour

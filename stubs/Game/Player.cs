@@ -20,8 +20,6 @@ public interface Hoverable
 
 public class Character : MonoBehaviour
 {
-    private static readonly List<Character> s_characters = new List<Character>();
-
     public string m_name = "";
     public float m_health = 100f;
 
@@ -30,15 +28,8 @@ public class Character : MonoBehaviour
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        s_characters.Add(this);
     }
 
-    protected virtual void OnDestroy()
-    {
-        s_characters.Remove(this);
-    }
-
-    public static List<Character> GetAllCharacters() => s_characters;
 
     public virtual bool IsPlayer() => false;
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
@@ -112,9 +103,8 @@ public class Player : Humanoid
         m_inventory.m_onChanged += OnInventoryChanged;
     }
 
-    protected override void OnDestroy()
+    private void OnDestroy()
     {
-        base.OnDestroy();
         s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
@@ -134,12 +124,6 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public static List<Player> GetAllPlayers() => s_players;
 
-    public static Player GetPlayer(long playerID)
-    {
-        foreach (Player p in s_players)
-            if (p.GetPlayerID() == playerID) return p;
-        return null;
-    }
 
     public void SetLocalPlayer()
     {
@@ -198,7 +182,6 @@ public class Player : Humanoid
         if (recipe.m_item != null) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     }
 
-    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
 
     public void SetCraftingStation(CraftingStation station)
     {
@@ -442,8 +425,6 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
 
-    public PlayerProfile m_playerProfile;
-    private bool m_started;
 
     private void Awake()
     {
@@ -470,17 +451,12 @@ public class Game : MonoBehaviour
     {
         // The plain game's own routed calls.
         ZRoutedRpc.instance.Register<string>("ChatMessage", RPC_ChatMessage);
-        m_started = true;
     }
 
     private void RPC_ChatMessage(long sender, string text)
     {
         ZNet.Print(ZNet.instance.PeerName(sender) + " says: " + text);
     }
-
-    public bool IsStarted() => m_started;
-
-    public PlayerProfile GetPlayerProfile() => m_playerProfile;
 }
 
 // A character's saved data: its id and the mods' custom data, kept in characters/<name>.txt.

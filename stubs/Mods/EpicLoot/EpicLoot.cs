@@ -11,10 +11,8 @@ namespace EpicLoot
     {
         private sealed class Provider
         {
-            public Func<List<ItemDrop.ItemData>> Items;
             public Func<string, int> Count;
             public Func<string, int, int> Remove;
-            public Func<ItemDrop.ItemData, int, int> RemoveItem;
         }
 
         private static readonly Dictionary<string, Provider> s_providers = new Dictionary<string, Provider>();
@@ -23,7 +21,7 @@ namespace EpicLoot
         public static bool RegisterInventoryProvider(string id, Func<List<ItemDrop.ItemData>> getItems, Func<string, int> countItem,
             Func<string, int, int> removeItem, Func<ItemDrop.ItemData, int, int> removeItemData)
         {
-            s_providers[id] = new Provider { Items = getItems, Count = countItem, Remove = removeItem, RemoveItem = removeItemData };
+            s_providers[id] = new Provider { Count = countItem, Remove = removeItem };
             return true;
         }
 
