@@ -14,7 +14,7 @@ namespace CraftFromContainerGroups
     {
         // ---------- per-object network data ----------
 
-        public const string GroupsKey = "cfcg_groups";          // list of group tags
+        public const string GroupsKey = "cfcg_groups";       // list of group tags
         public const string SetGroupRpc = "cfcg_SetGroup";
 
         public const string AutoFillKey = "cfcg_autofill";
