@@ -88,14 +88,12 @@ namespace Host
             {
                 if (!line.activeSelf) continue;
                 TMP_Text amount = line.transform.Find("res_amount").GetComponent<TMP_Text>();
-                Host.Say($"  {line.transform.Find("res_name").GetComponent<TMP_Text>().text} {amount.text} {Hex(amount.color)}");
+                Host.Say($"  {line.transform.Find("res_name").GetComponent<TMP_Text>().text} {amount.text} {ColorUtility.ToHtmlStringRGBA(amount.color)}");
             }
             if (!crafting)
                 foreach (BuildUiPieceButton b in Hud.instance.m_buildUi.GetPieceButtons())
                     Host.Say($"  button {b.m_piece.name}: {(b.m_canBuild ? "can build" : "can't build")}");
         }
-
-        static string Hex(Color c) => string.Concat(new[] { c.r, c.g, c.b, c.a }.Select(f => Mathf.RoundToInt(Mathf.Clamp01(f) * 255f).ToString("X2")));
 
         /// <summary>`uimod`: another UI mod that rewrites the requirement amounts every frame after the game drew them.</summary>
         [Command("uimod")]

@@ -20,7 +20,7 @@ namespace BepInEx.Configuration
             if (type == typeof(float)) return ((float)value).ToString(CultureInfo.InvariantCulture);
             if (type == typeof(string)) return Escape((string)value);
             if (type == typeof(KeyboardShortcut)) return ((KeyboardShortcut)value).Serialize();
-            if (type == typeof(Color)) return ToHex((Color)value);
+            if (type == typeof(Color)) return ColorUtility.ToHtmlStringRGBA((Color)value);
             if (type.IsEnum) return value.ToString();
             throw new InvalidOperationException("Cannot convert from type " + type);
         }
@@ -35,13 +35,6 @@ namespace BepInEx.Configuration
             if (type == typeof(Color)) return FromHex(value);
             if (type.IsEnum) return Enum.Parse(type, value, true);
             throw new InvalidOperationException("Cannot convert to type " + type);
-        }
-
-        // As Unity's ColorUtility.ToHtmlStringRGBA: each channel rounded to a byte (Mathf.RoundToInt) and clamped.
-        static string ToHex(Color c)
-        {
-            static int B(float f) => Math.Clamp((int)Math.Round(f * 255f), 0, 255);
-            return B(c.r).ToString("X2") + B(c.g).ToString("X2") + B(c.b).ToString("X2") + B(c.a).ToString("X2");
         }
 
         static Color FromHex(string s)

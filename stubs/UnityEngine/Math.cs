@@ -233,6 +233,7 @@ namespace UnityEngine
         private static string Hex(float f) => ((int)Math.Round(Mathf.Clamp01(f) * 255f)).ToString("X2");
 
         public static string ToHtmlStringRGB(Color color) => Hex(color.r) + Hex(color.g) + Hex(color.b);
+        public static string ToHtmlStringRGBA(Color color) => ToHtmlStringRGB(color) + Hex(color.a);
 
         // #RRGGBB, #RRGGBBAA or a colour name, as rich text's <color=...> takes them.
         public static bool TryParseHtmlString(string htmlString, out Color color)
