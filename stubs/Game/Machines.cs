@@ -51,15 +51,6 @@ internal static class MachineOutput
         return true;
     }
 
-    public static void Spawn(ItemDrop prefab, int stack, Vector3 at, Quaternion rot)
-    {
-        GameObject go = UnityEngine.Object.Instantiate(prefab.gameObject, at, rot);
-        go.SetActive(true);
-        ItemDrop drop = go.GetComponent<ItemDrop>();
-        drop.m_itemData.m_stack = stack;
-        drop.Save();
-    }
-
     // A machine's fuel hover: its fuel and what the switch takes.
     public static string FuelHover(string name, float fuel, int maxFuel, string fuelName)
     {
@@ -306,7 +297,7 @@ public class Smelter : MonoBehaviour
         ItemConversion c = GetItemConversion(ore);
         if (c == null) return;
         Transform at = m_outputPoint != null ? m_outputPoint : transform;
-        MachineOutput.Spawn(c.m_to, stack, at.position, at.rotation);
+        ItemDrop.DropItem(c.m_to.m_itemData, stack, at.position, at.rotation);
     }
 
     private string OnHoverAddOre()
@@ -481,7 +472,7 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
         {
             if (!SlotDone(i)) continue;
             GameObject prefab = ObjectDB.instance.GetItemPrefab(SlotItem(i));
-            if (prefab != null) MachineOutput.Spawn(prefab.GetComponent<ItemDrop>(), 1, userPoint, Quaternion.identity);
+            if (prefab != null) ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData, 1, userPoint, Quaternion.identity);
             SetSlot(i, "", 0f, 0);
             amount--;
         }
@@ -645,7 +636,7 @@ public class Fermenter : MonoBehaviour, Interactable, Hoverable
         if (!m_nview.IsOwner() || GetStatus() != Status.Ready) return;
         ItemConversion c = GetItemConversion(GetContent());
         Transform at = m_outputPoint != null ? m_outputPoint : transform;
-        if (c != null) MachineOutput.Spawn(c.m_to, c.m_producedItems, at.position, at.rotation);
+        if (c != null) ItemDrop.DropItem(c.m_to.m_itemData, c.m_producedItems, at.position, at.rotation);
         Zdo.Set("Content", "");
         Zdo.Set("StartTime", 0L);
     }
