@@ -175,9 +175,10 @@ namespace Host
             string item = a[a.Length - 2];
             int n = (int)Host.Num(a[a.Length - 1]);
             Inventory inv = p.GetInventory();
-            int before = inv.CountItems(Item(item).m_itemData.m_shared.m_name);
-            inv.AddItem(Item(item).gameObject, n);
-            int added = inv.CountItems(Item(item).m_itemData.m_shared.m_name) - before;
+            ItemDrop drop = Item(item);
+            int before = inv.CountItems(drop.m_itemData.m_shared.m_name);
+            inv.AddItem(drop.gameObject, n);
+            int added = inv.CountItems(drop.m_itemData.m_shared.m_name) - before;
             Host.Say($"  {p.GetPlayerName()} holds {before + added} {item}" + (added < n ? $" ({n - added} did not fit)" : ""));
         }
 
@@ -198,14 +199,15 @@ namespace Host
         {
             Container c = Host.Get<Container>(a[0]);
             int n = (int)Host.Num(a[2]);
-            string token = Item(a[1]).m_itemData.m_shared.m_name;
+            ItemDrop drop = Item(a[1]);
+            string token = drop.m_itemData.m_shared.m_name;
             int added = 0;
             // The chest's owner writes its contents.
             ZNet.RunAs(OwnerOf(c), () =>
             {
                 Inventory inv = c.GetInventory();
                 int before = inv.CountItems(token);
-                inv.AddItem(Item(a[1]).gameObject, n);
+                inv.AddItem(drop.gameObject, n);
                 added = inv.CountItems(token) - before;
             });
             Host.Frames(Host.FrameTime);
